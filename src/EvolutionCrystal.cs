@@ -166,7 +166,7 @@ public class EvolutionCrystal : MonoBehaviour
     }
 
     /// <summary>The combined bounds of the prefab's colliders, in the root's own space.</summary>
-    private static Bounds ColliderBounds(Transform root, out int count)
+    internal static Bounds ColliderBounds(Transform root, out int count)
     {
         count = 0;
         // With no usable collider this 0.1 m cube at the origin is returned, and the count stays

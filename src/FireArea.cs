@@ -83,11 +83,11 @@ namespace TaldaRo
             return f;
         }
 
-        private void Setup(Vector3 floorPoint, float seconds, float r, Sound burning)
+        private void Setup(Vector3 floorPoint, float seconds, float areaRadius, Sound burning)
         {
             floor = floorPoint;
             duration = seconds;
-            radius = r;
+            radius = areaRadius;
             sound = burning;
             transform.position = floor;
 

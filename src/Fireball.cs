@@ -118,7 +118,8 @@ namespace TaldaRo
             }
         }
 
-        internal static void Explode(Vector3 position)
+        // The wand's fire sound plays at the explosion; a ball that lost its wand bursts silently.
+        internal static void Explode(Vector3 position, Sound sound = null)
         {
             var radius = Settings.EmberSplashRadius.Value;
             RocketExplosion.SpawnSmall(
@@ -127,6 +128,8 @@ namespace TaldaRo
                 radius,
                 Settings.EmberSplashDamage.Value,
                 Settings.EmberKnockback.Value);
+            try { sound?.Play(position, 1f, 1f, 1f, 1f); }
+            catch (System.Exception e) { Plugin.Log.LogWarning($"Fireball sound failed: {e}"); }
         }
     }
 }

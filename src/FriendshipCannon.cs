@@ -51,8 +51,6 @@ public class FriendshipCannon : MonoBehaviour
     static readonly FieldInfo TumbleField = AccessTools.Field(typeof(PlayerAvatar), "tumble");
     static readonly FieldInfo IsTumblingField = AccessTools.Field(typeof(PlayerTumble), "isTumbling");
     static readonly FieldInfo TumbleRbField = AccessTools.Field(typeof(PlayerTumble), "rb");
-    static readonly FieldInfo DisabledField = AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
-    static readonly FieldInfo DeadField = AccessTools.Field(typeof(PlayerAvatar), "deadSet");
     static readonly FieldInfo EquippedField = AccessTools.Field(typeof(ItemEquippable), "isEquipped");
     ItemEquippable equippable;
     /// <summary>
@@ -96,19 +94,6 @@ public class FriendshipCannon : MonoBehaviour
         return t != null && TumbleRbField != null ? TumbleRbField.GetValue(t) as Rigidbody : null;
     }
 
-    /// <summary>
-    /// A missing field or object reads as false, so a lookup failure never marks a player disabled
-    /// or dead.
-    /// </summary>
-    static bool Flag(FieldInfo f, object o) => f != null && o != null && (bool)f.GetValue(o);
-
-    /// <summary>Real player this cannon can load: active, not disabled, not dead.</summary>
-    static bool Alive(PlayerAvatar p)
-    {
-        return p != null && p.gameObject.activeInHierarchy
-            && !Flag(DisabledField, p) && !Flag(DeadField, p);
-    }
-
     /// <summary>Drivable rigidbody of whoever is loaded (player or dummy), or null.</summary>
     Rigidbody RiderBody => dummy != null ? dummy.Body : BodyOf(tumble);
     /// <summary>Root of the loaded rider.</summary>
@@ -139,7 +124,7 @@ public class FriendshipCannon : MonoBehaviour
                 cannon.FriendSetState(OrbCannon.State.Cooling);
                 return false;
             }
-            case OrbCannon.State.Empty:
+            case OrbCannon.State.Unloaded:
             {
                 int id = FindTarget(origin, dir, out string who);
                 // -1 means no target. The dummy uses -2, so -1 stays free to mean unload in
@@ -171,7 +156,7 @@ public class FriendshipCannon : MonoBehaviour
         {
             // The holder cannot load themselves. A photon view is required, because the target is
             // sent by ViewID.
-            if (p == null || p == holder || !Alive(p) || !IsTumbling(p) || p.photonView == null) continue;
+            if (p == null || p == holder || !ProjectileHits.Alive(p) || !IsTumbling(p) || p.photonView == null) continue;
             float s = Score(TumbleOf(p).transform.position, origin, dir, rear, front);
             if (s < bestScore)
             {
@@ -568,7 +553,7 @@ public class FriendshipCannon : MonoBehaviour
         float jr = Settings.FriendJamRadius.Value;
         RocketExplosion.SpawnSmall(at,
             Mathf.Clamp(jr * 1.2f, 0.3f, 2f), jr,
-            Settings.FriendJamDamage.Value, Settings.FriendJamKnockback.Value, 0);
+            Settings.FriendJamDamage.Value, Settings.FriendJamKnockback.Value);
     }
 
     // ---------------- maintenance ----------------
@@ -586,7 +571,7 @@ public class FriendshipCannon : MonoBehaviour
         {
             // Unload conditions: loaded player is dead/disabled/gone, or no longer tumbling
             // (they stood up). Give a 1 s grace right after loading.
-            if (!Alive(loaded) || tumble == null ||
+            if (!ProjectileHits.Alive(loaded) || tumble == null ||
                 (Time.time - loadedAt > 1f && !IsTumbling(loaded)))
             {
                 Log("the loaded player is gone or no longer tumbling; letting go.");

@@ -315,7 +315,10 @@ namespace TaldaRo
         {
             IceShatter.Spawn(position);
             PlayAt(crashSound, null, position);
-            IceEncasement.Encase(FrostEffect.NearestEnemy(position), crashSound, Settings.FrostStunSeconds.Value);
+            IcicleStun.Apply(position);
+            // Ice puts out what burns at the strike; the nearest enemy is encased only if the ice
+            // took (a fresh fire resists it).
+            IceEncasement.Encase(Elements.IcicleImpact(position), crashSound, Settings.FrostStunSeconds.Value);
         }
 
         /// <summary>

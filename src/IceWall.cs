@@ -57,6 +57,8 @@ internal class IceWall : MonoBehaviour
     private readonly List<Enemy> trapped = new();
     private readonly List<IceEncasement> casings = new(); // the visible casing around each captive
     private readonly List<Mesh> meshes = new();
+    // Every wall in the level, so fire (Elements) can ask whether one holds an enemy and free it.
+    private static readonly List<IceWall> walls = new();
 
     /// Vertex colours for the shard meshes: a deeper blue core and a paler,
     /// rim-lit surface. Vertex colours drive it all, so every shard shares one
@@ -143,6 +145,7 @@ internal class IceWall : MonoBehaviour
         // Only the master client, or a single-player game, deals damage, freezes and stuns. Every
         // client still builds the casings and the collision ignores.
         authority = SemiFunc.IsMasterClientOrSingleplayer();
+        walls.Add(this);
         // This must run after the shard loop, because it reads the colliders array to set the
         // collision ignores.
         TrapEnemies();
@@ -158,6 +161,8 @@ internal class IceWall : MonoBehaviour
         // Box flat on the ground like the wall itself (transform.rotation covers
         // the yaw), padded a little above the wall's height.
         var halfExtents = new Vector3(length / 2f, height / 2f + RiseSeconds, thickness / 2f);
+        // Players, dummies and fire areas in the same volume are put out as the wall rises.
+        Elements.WallRises(center, halfExtents, transform.rotation);
         // Any number of enemies can be caught in one wall; each counts once.
         var seen = new HashSet<Enemy>();
         // The mask ~0 tests every layer. Triggers are skipped, so only solid colliders count as
@@ -198,6 +203,22 @@ internal class IceWall : MonoBehaviour
                     Plugin.Log.LogInfo($"Frost Staff: {LightningTargets.Name(enemy)} is frozen in the ice wall for {freeze:0.#} s.");
                 }
             }
+        }
+    }
+
+    /// Whether a wall still standing holds this enemy among its captives.
+    internal static bool Holds(Enemy enemy) => walls.Exists(w => !w.broken && w.trapped.Contains(enemy));
+
+    /// Fire thawed a captive: its wall stops re-stunning it and leaves it out of the break's
+    /// chill and slow. Its casing has been shattered by IceEncasement.ShatterOn already.
+    internal static void Release(Enemy enemy)
+    {
+        foreach (var wall in walls)
+        {
+            var i = wall.trapped.IndexOf(enemy);
+            if (i < 0) continue;
+            wall.trapped.RemoveAt(i);
+            wall.casings.RemoveAt(i);
         }
     }
 
@@ -506,6 +527,7 @@ internal class IceWall : MonoBehaviour
     /// does not free them.
     private void OnDestroy()
     {
+        walls.Remove(this);
         // Only the meshes built in Box are tracked here, and each is destroyed once with its wall.
         foreach (var mesh in meshes)
             if (mesh != null) Destroy(mesh);

@@ -94,7 +94,8 @@ public class Icicle : MonoBehaviour
                 // target.
                 ProjectileHits.HurtEnemy(worldHit.collider, Damage, delta.normalized);
                 var target = LightningTargets.Of(worldHit.collider);
-                if (target != null && !LightningTargets.IsDead(target))
+                // An enemy set alight within the elemental grace resists the freeze and stun.
+                if (target != null && !LightningTargets.IsDead(target) && Elements.CanIce(target))
                 {
                     float secs = Settings.FrostStunSeconds.Value;
                     // a failed freeze must not stop the stun
@@ -134,8 +135,9 @@ public class Icicle : MonoBehaviour
         else
         {
             IceShatter.Spawn(position);
+            IcicleStun.Apply(position);
             // With no wand, the impact is done here and the nearest enemy is encased.
-            IceEncasement.Encase(FrostEffect.NearestEnemy(position), null, Settings.FrostStunSeconds.Value);
+            IceEncasement.Encase(Elements.IcicleImpact(position), null, Settings.FrostStunSeconds.Value);
             Destroy(gameObject);
         }
     }

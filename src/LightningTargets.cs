@@ -253,6 +253,30 @@ internal static class LightningTargets
         }
     }
 
+    // Ends a stun that Stun keeps up (fire thawed the enemy): the stunned state is set to zero
+    // seconds, as Freeze(0) ends a freeze.
+    internal static void EndStun(Enemy e)
+    {
+        if (e == null)
+        {
+            return;
+        }
+
+        try
+        {
+            if (HasStunField != null && !(bool)HasStunField.GetValue(e))
+            {
+                return;
+            }
+
+            (StunField != null ? StunField.GetValue(e) as EnemyStateStunned : null)?.Set(0f);
+        }
+        catch (Exception ex)
+        {
+            Plugin.Log.LogWarning($"Lightning stun end failed: {ex}");
+        }
+    }
+
     internal static void Hurt(Enemy e, int damage, Vector3 direction)
     {
         // A non-positive damage or an already dead enemy does nothing, so repeat hits after a kill

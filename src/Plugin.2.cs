@@ -254,6 +254,8 @@ namespace TaldaRo
         internal const float ReportInterval = 0.1f;
 
         private readonly System.Func<FloorMarker> makeMarker;
+        // Whether a wall counts as well as the floor (the Ember Staff's inferno burns off a wall).
+        private readonly bool walls;
         private FloorMarker marker;
         private bool armed;
         private bool lookingUp;
@@ -270,9 +272,10 @@ namespace TaldaRo
 
         internal bool ChargeStarted { get; private set; }
 
-        internal StaffArming(System.Func<FloorMarker> makeMarker)
+        internal StaffArming(System.Func<FloorMarker> makeMarker, bool walls = false)
         {
             this.makeMarker = makeMarker;
+            this.walls = walls;
         }
 
         private float LocalProgress
@@ -289,8 +292,14 @@ namespace TaldaRo
         {
             // Report layout: [0] armed, [1] valid, [2..4] floor point, [5] yaw, [6] charge
             // progress. Receivers accept six or more entries, so index 6 is optional.
-            return new float[] { armed ? 1f : 0f, valid ? 1f : 0f, point.x, point.y, point.z, yaw, LocalProgress };
+            // [7..9] is the surface normal, which NormalOf reads.
+            return new float[] { armed ? 1f : 0f, valid ? 1f : 0f, point.x, point.y, point.z, yaw, LocalProgress,
+                normal.x, normal.y, normal.z };
         }
+
+        // The surface normal in a state; a report without one counts as the floor's up.
+        internal static Vector3 NormalOf(float[] state) =>
+            state != null && state.Length >= 10 ? new Vector3(state[7], state[8], state[9]) : Vector3.up;
 
         internal float Progress(bool heldByLocal, bool hasHolder)
         {
@@ -417,7 +426,7 @@ namespace TaldaRo
             return true;
         }
 
-        private static bool FindFloor(Transform view, PhysGrabObject self, PlayerAvatar holder, float range,
+        private bool FindFloor(Transform view, PhysGrabObject self, PlayerAvatar holder, float range,
             out Vector3 point, out Vector3 normal)
         {
             point = default(Vector3);
@@ -441,8 +450,9 @@ namespace TaldaRo
                 found = true;
             }
 
-            // Only fairly flat ground counts, and never a player or a lightning target.
-            if (!found || best.normal.y < 0.7f) return false;
+            // Only fairly flat ground counts (or a wall, when walls count, but never a ceiling), and
+            // never a player or a lightning target.
+            if (!found || best.normal.y < (walls ? -0.7f : 0.7f)) return false;
             if (best.collider.GetComponentInParent<PlayerAvatar>() != null || LightningTargets.Of(best.collider) != null)
                 return false;
 

@@ -24,6 +24,9 @@ public class Plugin : BaseUnityPlugin
         // items are used.
         new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
         RocketExplosion.Init();
+        IcicleStun.Init();
+        // Watches for levels, for the Friendship Cannon's test dummy (the DebugDummy setting).
+        FriendDummy.CreateWatcher();
         Register("Rocket Launcher", RocketLauncherBuilder.Build);
         Register("Plasma Rifle", PlasmaRifleBuilder.Build);
         Register("Ember Wand", WandBuilder.BuildEmber);
@@ -34,6 +37,8 @@ public class Plugin : BaseUnityPlugin
         Register("Frost Staff", WandBuilder.BuildFrostStaff);
         Register("Lightning Staff", WandBuilder.BuildLightningStaff);
         Register("Evolution Crystal", EvolutionCrystal.Build);
+        Register("Orb Cannon", OrbCannonBuilder.Build);
+        Register("Friendship Cannon", OrbCannonBuilder.BuildFriendship);
         Log.LogInfo($"{Name} {Version} loaded.");
     }
 

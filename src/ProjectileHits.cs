@@ -22,6 +22,13 @@ namespace TaldaRo
         private static bool Flag(FieldInfo field, object target) =>
             field != null && (bool)field.GetValue(target);
 
+        /// <summary>A real player that can still be hit, healed or loaded: active, not disabled, not dead.</summary>
+        internal static bool Alive(PlayerAvatar p)
+        {
+            return p != null && p.gameObject.activeInHierarchy
+                && !Flag(DisabledField, p) && !Flag(DeadField, p);
+        }
+
         // World geometry and enemies, exactly the mask the game uses for vision obstruction.
         internal static int Mask =>
             SemiFunc.LayerMaskGetVisionObstruct().value | LayerMask.GetMask("Enemy");

@@ -76,7 +76,13 @@ namespace TaldaRo
             {
                 Plugin.Log.LogWarning($"Rocket explosion effect failed: {exception}");
             }
+            SpawnBlastOnly(position);
+        }
 
+        // The rocket's blast without its effect, for a caller that draws its own (the Orb Cannon's
+        // large orb).
+        internal static void SpawnBlastOnly(Vector3 position)
+        {
             if (hurtTemplate == null)
             {
                 Plugin.Log.LogWarning("Rocket blast template missing; no splash damage.");
@@ -128,6 +134,25 @@ namespace TaldaRo
             {
                 // Unlike the rocket, small blasts damage players as much as enemies.
                 Blast(position, radius, damage, damage, knockback, true);
+            }
+            catch (System.Exception exception)
+            {
+                Plugin.Log.LogWarning($"Blast failed: {exception}");
+            }
+        }
+
+        // A blast that hurts and knocks back enemies only, for a hit that deals with players
+        // itself (the Orb Cannon's shockwave).
+        internal static void EnemyHit(Vector3 position, float radius, int damage, float force)
+        {
+            if (hurtTemplate == null)
+            {
+                Plugin.Log.LogWarning("Blast template missing; no splash damage.");
+                return;
+            }
+            try
+            {
+                Blast(position, radius, damage, 0, force, false);
             }
             catch (System.Exception exception)
             {

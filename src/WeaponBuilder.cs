@@ -128,7 +128,7 @@ internal static class WeaponBuilder
     /// Fits the clone's box colliders to a shape, one box per entry; boxes
     /// beyond the shape are switched off.
     /// </summary>
-    internal static void FitColliders(Transform root, (Vector3 pos, Vector3 size)[] fit)
+    internal static void FitColliders(Transform root, params (Vector3 pos, Vector3 size)[] fit)
     {
         Transform collider = root.Find("Colliders");
         if (collider == null)

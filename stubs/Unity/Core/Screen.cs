@@ -1,0 +1,8 @@
+// Stand-in for Unity's Screen: a fixed 1920x1080 display, since nothing is drawn.
+namespace UnityEngine;
+
+public static class Screen
+{
+    public static int width => 1920;
+    public static int height => 1080;
+}
