@@ -94,9 +94,10 @@ public class PlayerTumble : MonoBehaviour
         Vector3 p = rb.position;
         Vector3 v = rb.linearVelocity;
         float floor = level.FloorHeight + BodyRadius;
-        if (p.y <= floor)
+        // On the floor within a hair: placing the player around the body rounds its height by a float's last bit.
+        if (p.y <= floor + 0.001f)
         {
-            p.y = floor;
+            p.y = Mathf.Max(p.y, floor);
             v.y = Mathf.Max(0f, v.y);
             float keep = Mathf.Max(0f, 1f - FloorFriction * dt);
             v.x *= keep;

@@ -1,16 +1,15 @@
-// Stand-in for BepInEx's ConfigDescription: an entry's description text, its acceptable values and free-form tags.
+// Stand-in for BepInEx's ConfigDescription: an entry's description text and its acceptable values.
 namespace BepInEx.Configuration;
 
 public class ConfigDescription
 {
+    // tags are accepted for the callers' signature and dropped: they only feed BepInEx's configuration UIs.
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
         Description = description ?? "";
         AcceptableValues = acceptableValues;
-        Tags = tags ?? new object[0];
     }
 
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
 }

@@ -40,7 +40,7 @@ public class ConfigFile
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
     {
-        if (!TomlText.CanConvert(typeof(T)))
+        if (!CfgText.CanConvert(typeof(T)))
             throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
         if (configDescription?.AcceptableValues != null && configDescription.AcceptableValues.ValueType != typeof(T))
             throw new ArgumentException($"The acceptable values of {section}.{key} are not of type {typeof(T)}.");
@@ -58,7 +58,7 @@ public class ConfigFile
         {
             try
             {
-                entry.SetFromFile((T)TomlText.Parse(text, typeof(T)));
+                entry.SetFromFile((T)CfgText.Parse(text, typeof(T)));
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
             {
@@ -108,12 +108,12 @@ public class ConfigFile
                 foreach (string line in entry.Description.Description.Split('\n'))
                     if (line.Trim().Length > 0) text.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
                 text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                text.Append("# Default value: ").Append(TomlText.Write(entry.DefaultBoxed, entry.SettingType)).Append('\n');
+                text.Append("# Default value: ").Append(CfgText.Write(entry.DefaultBoxed, entry.SettingType)).Append('\n');
                 if (entry.Description.AcceptableValues != null)
                     text.Append(entry.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                 else if (entry.SettingType.IsEnum)
                     text.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(entry.SettingType))).Append('\n');
-                text.Append(entry.Key).Append(" = ").Append(TomlText.Write(entry.Boxed, entry.SettingType)).Append("\n\n");
+                text.Append(entry.Key).Append(" = ").Append(CfgText.Write(entry.Boxed, entry.SettingType)).Append("\n\n");
             }
             foreach (var leftover in fromFile.Where(kv => kv.Key.Section == section))
                 text.Append(leftover.Key.Key).Append(" = ").Append(leftover.Value).Append("\n\n");
@@ -125,7 +125,7 @@ public class ConfigFile
 }
 
 // Text form of each supported setting type in the file: invariant culture, so a file reads the same on any locale.
-internal static class TomlText
+internal static class CfgText
 {
     internal static bool CanConvert(Type type)
     {

@@ -13,7 +13,7 @@ public class Player
     }
 
     public int ActorNumber { get; }
-    public string NickName { get; set; }
+    public string NickName { get; }
     public bool IsLocal { get; }
 
     // This process hosts the room, so the local player is the master.

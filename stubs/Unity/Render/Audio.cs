@@ -69,7 +69,6 @@ public sealed class AudioSource : Behaviour
 {
     private bool playing;
     private float playEnd;
-    private float oneShotEnd = float.NegativeInfinity;
 
     public AudioClip clip { get; set; }
     public float volume { get; set; } = 1f;
@@ -77,7 +76,7 @@ public sealed class AudioSource : Behaviour
     public bool loop { get; set; }
     public float spatialBlend { get; set; }
 
-    // True while the clip (or a one-shot) would still be sounding: until its length, stretched by
+    // True while the clip would still be sounding: until its length, stretched by
     // the pitch, has passed on Time.time; a looping clip until Stop. A disabled or inactive source
     // plays nothing, as in Unity.
     public bool isPlaying
@@ -88,9 +87,7 @@ public sealed class AudioSource : Behaviour
             {
                 return false;
             }
-            float now = Time.time;
-            bool main = playing && (loop || now < playEnd);
-            return main || now < oneShotEnd;
+            return playing && (loop || Time.time < playEnd);
         }
     }
 
@@ -105,23 +102,9 @@ public sealed class AudioSource : Behaviour
         playEnd = Time.time + Duration(clip);
     }
 
-    // A one-shot leaves the source's clip alone and overlaps whatever is playing.
-    public void PlayOneShot(AudioClip clip, float volumeScale)
-    {
-        if (clip == null || !isActiveAndEnabled)
-        {
-            return;
-        }
-        oneShotEnd = Math.Max(oneShotEnd, Time.time + Duration(clip));
-    }
-
-    public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-    // Stops the clip and any one-shots.
     public void Stop()
     {
         playing = false;
-        oneShotEnd = float.NegativeInfinity;
     }
 
     // A pitch of 0 never gets anywhere; a negative pitch plays backwards at that speed.

@@ -41,18 +41,12 @@ public class AnimationCurve
         SetSorted(keys);
     }
 
-    public AnimationCurve() : this(new Keyframe[0])
-    {
-    }
-
     // A copy, so that changing the returned array does not change the curve (as in Unity).
     public Keyframe[] keys
     {
         get => (Keyframe[])m_Keys.Clone();
         set => SetSorted(value);
     }
-
-    public int length => m_Keys.Length;
 
     // Flat ends, so the value glides in and out (Hermite with zero tangents is a smooth step).
     public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
@@ -168,18 +162,6 @@ public class Gradient
     {
         m_ColorKeys = new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         m_AlphaKeys = new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-    }
-
-    public GradientColorKey[] colorKeys
-    {
-        get => (GradientColorKey[])m_ColorKeys.Clone();
-        set => m_ColorKeys = SortColor(value);
-    }
-
-    public GradientAlphaKey[] alphaKeys
-    {
-        get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-        set => m_AlphaKeys = SortAlpha(value);
     }
 
     public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)

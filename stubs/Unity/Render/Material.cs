@@ -145,8 +145,6 @@ public class Material : Object
 
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
-    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
     public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 }
 
@@ -160,8 +158,6 @@ public sealed class MaterialPropertyBlock
     public void SetColor(string name, Color value) => colors[name] = value;
 
     public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-
-    public void Clear() => colors.Clear();
 
     // Renderer.SetPropertyBlock and GetPropertyBlock copy the values across, as Unity's do.
     internal void CopyFrom(MaterialPropertyBlock other)

@@ -22,8 +22,6 @@ public sealed class Mesh : Object
 
     public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
 
-    public int vertexCount => m_Vertices.Length;
-
     // Arrays are copied in and out, as Unity's are, so the caller's array stays theirs.
     // Setting the vertices works the bounds out again, as Unity does by default.
     public Vector3[] vertices

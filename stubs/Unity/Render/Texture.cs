@@ -39,19 +39,16 @@ public sealed class Texture2D : Texture
     private Color[] pixels;
 
     // Pixels start clear. The format and mip chain only describe GPU storage, which the stand-in
-    // does not have, so they are just remembered.
+    // does not have, so they are not kept.
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
         m_Width = Math.Max(0, width);
         m_Height = Math.Max(0, height);
-        format = textureFormat;
         pixels = new Color[m_Width * m_Height];
     }
 
     public override int width => m_Width;
     public override int height => m_Height;
-
-    public TextureFormat format { get; }
 
     // Rows run from the bottom (y = 0) up, as in Unity. A pixel outside the texture is ignored.
     public void SetPixel(int x, int y, Color color)

@@ -1,41 +1,21 @@
-// Stand-in for Unity's Canvas and UnityEngine.UI (Graphic, RawImage): settings holders; nothing is
-// laid out or drawn.
-namespace UnityEngine
-{
-    public enum RenderMode
-    {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2,
-    }
+// Stand-in for Unity's UnityEngine.UI (Graphic, RawImage): settings holders; nothing is laid out or drawn.
+namespace UnityEngine.UI;
 
-    // A canvas lays out by RectTransform, so adding one swaps the object's Transform for it (as in Unity).
-    [RequireComponent(typeof(RectTransform))]
-    public sealed class Canvas : Behaviour
-    {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public int sortingOrder { get; set; }
-    }
+// Unity's UI graphics are MonoBehaviours laid out by a RectTransform, which adding one puts in
+// place of a plain Transform.
+[RequireComponent(typeof(RectTransform))]
+public abstract class Graphic : MonoBehaviour
+{
+    public Color color { get; set; } = Color.white;
+    public bool raycastTarget { get; set; } = true;
+
+    public RectTransform rectTransform => transform as RectTransform;
 }
 
-namespace UnityEngine.UI
+public sealed class RawImage : Graphic
 {
-    // Unity's UI graphics are MonoBehaviours laid out by a RectTransform, which adding one puts in
-    // place of a plain Transform.
-    [RequireComponent(typeof(RectTransform))]
-    public abstract class Graphic : MonoBehaviour
-    {
-        public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+    public Texture texture { get; set; }
 
-        public RectTransform rectTransform => transform as RectTransform;
-    }
-
-    public sealed class RawImage : Graphic
-    {
-        public Texture texture { get; set; }
-
-        // The whole texture unless told otherwise.
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-    }
+    // The whole texture unless told otherwise.
+    public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 }
