@@ -19,13 +19,11 @@ public class ItemGrenade : MonoBehaviour
     private void Awake()
     {
         toggle = GetComponent<ItemToggle>();
-        physGrabObject = GetComponent<PhysGrabObject>();
-    }
-
-    private void Start()
-    {
+        // The state the item wakes in is not a use. Taken when it wakes rather than at Start, so that a use in
+        // the same frame as the spawn (before Start runs) still counts.
         if (toggle != null)
             lastToggle = toggle.toggleState;
+        physGrabObject = GetComponent<PhysGrabObject>();
     }
 
     private void Update()

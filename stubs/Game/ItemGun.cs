@@ -69,15 +69,12 @@ public class ItemGun : MonoBehaviour
     {
         battery = GetComponent<ItemBattery>();
         toggle = GetComponent<ItemToggle>();
-        photonView = GetComponent<PhotonView>();
-        physGrabObject = GetComponent<PhysGrabObject>();
-    }
-
-    private void Start()
-    {
-        // The state the item starts in is not a use.
+        // The state the item wakes in is not a use. Taken when it wakes rather than at Start, so that a use in
+        // the same frame as the spawn (before Start runs) still counts.
         if (toggle != null)
             lastToggle = toggle.toggleState;
+        photonView = GetComponent<PhotonView>();
+        physGrabObject = GetComponent<PhysGrabObject>();
     }
 
     private void Update()

@@ -78,14 +78,14 @@ public static class Program
                     Console.WriteLine("no such item or resource: " + rest);
                     break;
                 }
-                Vector3 ahead = Flat(view.forward);
-                Vector3 at = me.transform.position + ahead * 1.2f + Vector3.up;
-                GameObject spawned = PhotonNetwork.InstantiateRoomObject(path, at, Quaternion.LookRotation(ahead), 0, null);
+                // On the crosshair, a step away, so that it is what `grab` takes next.
+                Vector3 at = view.position + view.forward * 1.2f;
+                GameObject spawned = PhotonNetwork.InstantiateRoomObject(path, at, Quaternion.LookRotation(Flat(view.forward)), 0, null);
                 Console.WriteLine($"spawned {Name(spawned)} at {at}");
                 break;
 
             case "grab":
-                PhysGrabObject target = Nearest(view, true);
+                PhysGrabObject target = Loose().Where(g => Angle(view, g) < 60f).OrderBy(g => Angle(view, g)).FirstOrDefault();
                 if (target == null)
                     Console.WriteLine("nothing to grab in front of you");
                 else if (me.physGrabber.Grab(target))
@@ -106,7 +106,7 @@ public static class Program
 
             case "look" when w.Length == 3:
                 // Unity's angles, as the plug-in reads them: a negative pitch looks up.
-                view.rotation = Quaternion.Euler(Number(w[1]), Number(w[2]), 0f);
+                Turn(view, Quaternion.Euler(Number(w[1]), Number(w[2]), 0f));
                 break;
 
             case "aim":
@@ -116,7 +116,7 @@ public static class Program
                     Console.WriteLine("nothing to aim at: " + rest);
                     break;
                 }
-                view.rotation = Quaternion.LookRotation(point.Value - view.position);
+                Turn(view, Quaternion.LookRotation(point.Value - view.position));
                 Vector3 angles = view.eulerAngles;
                 Console.WriteLine($"looking at pitch {Signed(angles.x):0.#} yaw {Signed(angles.y):0.#}");
                 break;
@@ -151,7 +151,7 @@ public static class Program
                 stowed.Unequip();
                 // Taken out of the inventory, an item is in the hand, as in the game.
                 bool inHand = me.physGrabber.Grab(stowed.GetComponent<PhysGrabObject>());
-                Console.WriteLine($"{Name(stowed.gameObject)} taken out" + (inHand ? " and held" : ""));
+                Console.WriteLine($"{Name(stowed.gameObject)} taken out" + (inHand ? " and held" : " (not held yet: grab it)"));
                 break;
 
             case "key" when w.Length == 2:
@@ -218,16 +218,12 @@ public static class Program
         {
             Enemy e = enemies[i].Enemy;
             var states = new List<string> { $"health {e.Health.health}" };
+            // A dead enemy's object is switched off, so its timers stand still: only its death is news.
             if (e.Health.dead) states.Add("dead");
-            if (e.Frozen) states.Add("frozen");
-            if (e.StateStunned != null && e.StateStunned.stunned) states.Add($"stunned {e.StateStunned.stunTimer:0.0} s");
-            if (State("EnemySlow", "IsSlowed", e)) states.Add("slowed");
-            if (State("Burning", "IsBurning", e)) states.Add("burning");
-            if (State("IceEncasement", "IsEncased", e)) states.Add("encased");
-            if (State("IceWall", "Holds", e)) states.Add("held by an ice wall");
-            if (State("FrostEffect", "IsOn", e)) states.Add("frosted");
+            else AddEnemyStates(e, states);
             Console.WriteLine($"enemy {i + 1} {enemies[i].enemyName} at {e.transform.position}: {string.Join(", ", states)}");
         }
+
 
         PhysGrabObject held = me.physGrabber.grabbedPhysGrabObject;
         ItemBattery battery = held != null ? held.GetComponent<ItemBattery>() : null;
@@ -241,6 +237,17 @@ public static class Program
             .Select(g => $"{g.Key} {g.Count()}")
             .ToList();
         Console.WriteLine("effects: " + (alive.Count == 0 ? "none" : string.Join(", ", alive)));
+    }
+
+    private static void AddEnemyStates(Enemy e, List<string> states)
+    {
+        if (e.Frozen) states.Add("frozen");
+        if (e.StateStunned != null && e.StateStunned.stunned) states.Add($"stunned {e.StateStunned.stunTimer:0.0} s");
+        if (State("EnemySlow", "IsSlowed", e)) states.Add("slowed");
+        if (State("Burning", "IsBurning", e)) states.Add("burning");
+        if (State("IceEncasement", "IsEncased", e)) states.Add("encased");
+        if (State("IceWall", "Holds", e)) states.Add("held by an ice wall");
+        if (State("FrostEffect", "IsOn", e)) states.Add("frosted");
     }
 
     // A state that the plug-in keeps itself, asked through its own static method (by reflection: the host knows the
@@ -279,19 +286,32 @@ public static class Program
             return p.tumble != null && p.tumble.isTumbling ? p.tumble.transform.position : p.PlayerVisionTarget.VisionTransform.position;
         }
         if (w.Length == 2 && w[1] == "item")
-            return Nearest(PlayerAvatar.instance.localCamera.GetOverrideTransform(), false)?.transform.position;
+        {
+            Vector3 eye = PlayerAvatar.instance.localCamera.GetOverrideTransform().position;
+            return Loose().OrderBy(g => Vector3.Distance(g.transform.position, eye)).FirstOrDefault()?.transform.position;
+        }
         return null;
     }
 
-    // The nearest loose item or valuable that the local player does not hold; with inFront, only those ahead.
-    private static PhysGrabObject Nearest(Transform view, bool inFront)
+    // Turns the local player's view, and the held item with it. In the game a turn takes many frames and the item
+    // keeps up; here the turn is instant, and the item would only catch up in its next LateUpdate, after a gun
+    // fired that frame had already shot the old way.
+    private static void Turn(Transform view, Quaternion rotation)
     {
-        return Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None)
-            .Where(g => !g.dead && !g.playerGrabbing.Contains(PlayerAvatar.instance.physGrabber))
-            .Where(g => !inFront || Vector3.Dot(g.transform.position - view.position, view.forward) > 0f)
-            .OrderBy(g => Vector3.Distance(g.transform.position, view.position))
-            .FirstOrDefault();
+        Transform held = PlayerAvatar.instance.physGrabber.grabbedPhysGrabObject?.transform;
+        Vector3 at = held != null ? view.InverseTransformPoint(held.position) : Vector3.zero;
+        Quaternion relative = held != null ? Quaternion.Inverse(view.rotation) * held.rotation : Quaternion.identity;
+        view.rotation = rotation;
+        if (held != null) held.SetPositionAndRotation(view.TransformPoint(at), rotation * relative);
     }
+
+    // Every loose item and valuable in the level that the local player does not hold.
+    private static IEnumerable<PhysGrabObject> Loose() =>
+        Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None)
+            .Where(g => !g.dead && !g.playerGrabbing.Contains(PlayerAvatar.instance.physGrabber));
+
+    // How far off the crosshair a thing is: the local player grabs what they look at, as in the game.
+    private static float Angle(Transform view, Component c) => Vector3.Angle(c.transform.position - view.position, view.forward);
 
     private static PlayerAvatar Player(string name) =>
         GameDirector.instance.PlayerList.FirstOrDefault(p => Same(p.playerName, name));
