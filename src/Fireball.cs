@@ -128,8 +128,7 @@ namespace TaldaRo
                 radius,
                 Settings.EmberSplashDamage.Value,
                 Settings.EmberKnockback.Value);
-            try { sound?.Play(position, 1f, 1f, 1f, 1f); }
-            catch (System.Exception e) { Plugin.Log.LogWarning($"Fireball sound failed: {e}"); }
+            sound?.Play(position, 1f, 1f, 1f, 1f);
         }
     }
 }

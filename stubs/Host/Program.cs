@@ -224,7 +224,6 @@ public static class Program
             Console.WriteLine($"enemy {i + 1} {enemies[i].enemyName} at {e.transform.position}: {string.Join(", ", states)}");
         }
 
-
         PhysGrabObject held = me.physGrabber.grabbedPhysGrabObject;
         ItemBattery battery = held != null ? held.GetComponent<ItemBattery>() : null;
         Console.WriteLine("held: " + (held == null ? "nothing" : Name(held.gameObject)
