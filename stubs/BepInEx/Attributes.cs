@@ -24,7 +24,6 @@ public class BepInPlugin : Attribute
 public enum DependencyFlags
 {
     HardDependency = 1,
-    SoftDependency = 2,
 }
 
 // Only recorded: in the stand-in every dependency (REPOLib) is always present, so there is nothing to resolve.

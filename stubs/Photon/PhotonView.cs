@@ -40,8 +40,6 @@ public class PhotonView : MonoBehaviour
         set => owner = value;
     }
 
-    public bool IsMine => Owner.IsLocal;
-
     // A view placed in the scene or instantiated gets its id when it wakes; a prefab copy carries the prefab's
     // field value, so an id that another live view holds counts as none.
     private void Awake()

@@ -35,26 +35,9 @@ public struct Bounds : IEquatable<Bounds>
         Encapsulate(bounds.center + bounds.extents);
     }
 
-    public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-
-    public bool Contains(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-    }
-
-    public bool Intersects(Bounds bounds)
-    {
-        Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
-        return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
-    }
-
-    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-
     public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
     public override bool Equals(object other) => other is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
     public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-    public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }

@@ -3,10 +3,6 @@ namespace UnityEngine;
 
 public sealed class Camera : Behaviour
 {
-    public float fieldOfView { get; set; } = 60f;
-    public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000f;
-
     /// <summary>The first enabled Camera on an active GameObject, or null.</summary>
     public static Camera main
     {

@@ -78,7 +78,6 @@ public sealed class CapsuleCollider : Collider
 public sealed class MeshCollider : Collider
 {
     public Mesh sharedMesh { get; set; }
-    public bool convex { get; set; }
 
     // Taken as the box of the mesh's bounds: enough for queries without a triangle test.
     internal override Shape GetShape()
@@ -155,8 +154,6 @@ internal readonly struct Shape
 
     /// <summary>Distance from a point to the shape; 0 inside.</summary>
     public float Distance(Vector3 p) => (ClosestPoint(p) - p).magnitude;
-
-    public bool Contains(Vector3 p) => Distance(p) <= 1E-06f;
 
     /// <summary>Outward normal at a point on (or near) the surface.</summary>
     public Vector3 NormalAt(Vector3 p)

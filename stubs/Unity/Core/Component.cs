@@ -25,26 +25,15 @@ public class Component : Object
     internal virtual void EngineDestroy() { }
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-    public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
     public void SendMessageUpwards(string methodName, object value, SendMessageOptions options) =>
         m_GameObject.SendMessageUpwards(methodName, value, options);
-
-    public void SendMessageUpwards(string methodName, object value) =>
-        m_GameObject.SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver);
-
-    public void SendMessage(string methodName, object value, SendMessageOptions options) =>
-        m_GameObject.SendMessage(methodName, value, options);
 }
 
 /// <summary>Stand-in for Unity's Behaviour: a component that can be switched on and off.</summary>
@@ -85,19 +74,6 @@ public class MonoBehaviour : Behaviour
         m_Coroutines.Add(co);
         co.Advance();
         return co;
-    }
-
-    public void StopCoroutine(Coroutine routine)
-    {
-        if (routine != null && routine.m_Owner == this) routine.Stop();
-    }
-
-    public void StopCoroutine(System.Collections.IEnumerator routine)
-    {
-        foreach (Coroutine co in m_Coroutines)
-        {
-            if (co.Runs(routine)) co.Stop();
-        }
     }
 
     public void StopAllCoroutines()

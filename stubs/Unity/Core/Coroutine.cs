@@ -24,7 +24,6 @@ public sealed class Coroutine : YieldInstruction
 {
     internal readonly MonoBehaviour m_Owner;
     private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-    private readonly IEnumerator root;
     private float resumeAt;            // Time.time at which a WaitForSeconds ends
     private int resumeFrame;           // frame from which a yield null resumes
     private Coroutine waitingFor;      // a yielded Coroutine
@@ -33,11 +32,8 @@ public sealed class Coroutine : YieldInstruction
     internal Coroutine(MonoBehaviour owner, IEnumerator routine)
     {
         m_Owner = owner;
-        root = routine;
         stack.Push(routine);
     }
-
-    internal bool Runs(IEnumerator routine) => ReferenceEquals(root, routine);
 
     internal void Stop()
     {

@@ -7,13 +7,7 @@ namespace UnityEngine;
 public enum HideFlags
 {
     None = 0,
-    HideInHierarchy = 1,
-    HideInInspector = 2,
-    DontSaveInEditor = 4,
-    NotEditable = 8,
-    DontSaveInBuild = 16,
     DontUnloadUnusedAsset = 32,
-    DontSave = 52,
     HideAndDontSave = 61,
 }
 
@@ -26,7 +20,6 @@ public enum SendMessageOptions
 public enum FindObjectsSortMode
 {
     None = 0,
-    InstanceID = 1,
 }
 
 public enum PrimitiveType
@@ -41,6 +34,5 @@ public enum PrimitiveType
 
 public enum Space
 {
-    World = 0,
     Self = 1,
 }

@@ -36,8 +36,6 @@ public sealed class GameObject : Object
 
     public Transform transform { get; internal set; }
 
-    public GameObject gameObject => this;
-
     public int layer
     {
         get => m_Layer;
@@ -87,10 +85,8 @@ public sealed class GameObject : Object
         // [RequireComponent] types come first, as Unity adds them.
         foreach (RequireComponent req in componentType.GetCustomAttributes<RequireComponent>(true))
         {
-            foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-            {
-                if (t != null && GetComponent(t) == null) AddComponent(t);
-            }
+            Type t = req.m_Type0;
+            if (t != null && GetComponent(t) == null) AddComponent(t);
         }
 
         var c = (Component)Activator.CreateInstance(componentType, nonPublic: true);
@@ -132,12 +128,6 @@ public sealed class GameObject : Object
         return null;
     }
 
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
-
     public T[] GetComponents<T>()
     {
         var list = new List<T>();
@@ -147,11 +137,6 @@ public sealed class GameObject : Object
         }
         return list.ToArray();
     }
-
-    public Component[] GetComponents(Type type) => m_Components.FindAll(type.IsInstanceOfType).ToArray();
-
-    // The InChildren/InParent searches skip inactive objects unless asked, as Unity's do.
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
     public T GetComponentInChildren<T>(bool includeInactive)
     {
@@ -185,8 +170,6 @@ public sealed class GameObject : Object
         foreach (Transform child in transform.m_Children) child.m_GameObject.CollectInChildren(list, includeInactive);
     }
 
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
     public T GetComponentInParent<T>(bool includeInactive)
     {
         for (Transform t = transform; t is not null; t = t.m_Parent)
@@ -196,17 +179,6 @@ public sealed class GameObject : Object
             if (found != null) return found;
         }
         return default;
-    }
-
-    public T[] GetComponentsInParent<T>(bool includeInactive = false)
-    {
-        var list = new List<T>();
-        for (Transform t = transform; t is not null; t = t.m_Parent)
-        {
-            if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-            list.AddRange(t.m_GameObject.GetComponents<T>());
-        }
-        return list.ToArray();
     }
 
     // ---- messages ----
@@ -220,17 +192,6 @@ public sealed class GameObject : Object
             received |= t.m_GameObject.Deliver(methodName, value);
         }
         if (!received && options == SendMessageOptions.RequireReceiver)
-        {
-            Console.Error.WriteLine($"SendMessage {methodName} has no receiver!");
-        }
-    }
-
-    public void SendMessageUpwards(string methodName, object value) =>
-        SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver);
-
-    public void SendMessage(string methodName, object value, SendMessageOptions options)
-    {
-        if (!Deliver(methodName, value) && options == SendMessageOptions.RequireReceiver)
         {
             Console.Error.WriteLine($"SendMessage {methodName} has no receiver!");
         }

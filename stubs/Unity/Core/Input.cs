@@ -13,8 +13,6 @@ public static class Input
 
     public static bool GetKey(KeyCode key) => down.Contains(key);
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-    public static bool anyKey => down.Count > 0;
-    public static bool anyKeyDown => down.Count > 0;
 
     internal static void BeginFrame()
     {

@@ -1,6 +1,4 @@
 // Stand-in for Unity's LayerMask: a 32-bit layer set and the layer-name table (filled with SetLayerName).
-using System.Collections.Generic;
-
 namespace UnityEngine;
 
 public struct LayerMask
@@ -11,9 +9,6 @@ public struct LayerMask
     private int m_Mask;
 
     public int value { get => m_Mask; set => m_Mask = value; }
-
-    public static implicit operator int(LayerMask mask) => mask.m_Mask;
-    public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
     private static string[] BuiltIn()
     {

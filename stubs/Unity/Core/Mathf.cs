@@ -9,28 +9,16 @@ public struct Mathf
     public const float Deg2Rad = 0.0174532924f;
     public const float Rad2Deg = 57.29578f;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
     public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log10(float f) => (float)Math.Log10(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     // Unity rounds halves to even, as Math.Round does by default.
     public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
@@ -47,14 +35,6 @@ public struct Mathf
         if (values == null || values.Length == 0) return 0f;
         float m = values[0];
         for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
-
-    public static float Min(params float[] values)
-    {
-        if (values == null || values.Length == 0) return 0f;
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
         return m;
     }
 
@@ -78,17 +58,6 @@ public struct Mathf
         t = -2f * t * t * t + 3f * t * t;
         return to * t + from * (1f - t);
     }
-
-    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
-
-    public static float DeltaAngle(float current, float target)
-    {
-        float d = Repeat(target - current, 360f);
-        return d > 180f ? d - 360f : d;
-    }
-
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
 
     public static bool Approximately(float a, float b) =>
         Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);

@@ -10,8 +10,6 @@ public struct Matrix4x4
     public float m02, m12, m22, m32;
     public float m03, m13, m23, m33;
 
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
     public float this[int row, int column]
     {
         get => this[row + column * 4];
@@ -41,7 +39,6 @@ public struct Matrix4x4
     }
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
     public void SetColumn(int index, Vector4 column)
     {
@@ -66,18 +63,6 @@ public struct Matrix4x4
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        Vector3 v = MultiplyPoint3x4(p);
-        return w != 0f && w != 1f ? v / w : v;
-    }
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     /// <summary>Scale read as the length of each basis column (what Transform.lossyScale reports).</summary>
     public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
@@ -136,7 +121,4 @@ public struct Matrix4x4
             return m;
         }
     }
-
-    public override string ToString() =>
-        $"{m00:F5}\t{m01:F5}\t{m02:F5}\t{m03:F5}\n{m10:F5}\t{m11:F5}\t{m12:F5}\t{m13:F5}\n{m20:F5}\t{m21:F5}\t{m22:F5}\t{m23:F5}\n{m30:F5}\t{m31:F5}\t{m32:F5}\t{m33:F5}\n";
 }

@@ -105,12 +105,6 @@ public class Object
         return found.ToArray();
     }
 
-    public static T FindFirstObjectByType<T>() where T : Object
-    {
-        T[] all = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-        return all.Length > 0 ? all[0] : null;
-    }
-
     // Instantiate: every overload ends in ObjectCloner.Clone with where to put the copy.
     public static T Instantiate<T>(T original) where T : Object => (T)ObjectCloner.Clone(original, ObjectCloner.Placement.KeepWorld, null, default, default);
 
@@ -121,13 +115,4 @@ public class Object
 
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)ObjectCloner.Clone(original, ObjectCloner.Placement.At, null, position, rotation);
-
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)ObjectCloner.Clone(original, ObjectCloner.Placement.At, parent, position, rotation);
-
-    public static Object Instantiate(Object original) => Instantiate<Object>(original);
-    public static Object Instantiate(Object original, Transform parent) => Instantiate<Object>(original, parent);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Instantiate<Object>(original, parent, instantiateInWorldSpace);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate<Object>(original, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Instantiate<Object>(original, position, rotation, parent);
 }

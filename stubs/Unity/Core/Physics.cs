@@ -19,8 +19,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider => m_Collider;
-    public Transform transform => m_Collider != null ? m_Collider.transform : null;
-    public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 }
 
 public static class Physics
@@ -46,9 +44,6 @@ public static class Physics
         if (ignore) ignored.Add(key);
         else ignored.Remove(key);
     }
-
-    public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-        collider1 is not null && collider2 is not null && ignored.Contains(Key(collider1, collider2));
 
     private static (Collider, Collider) Key(Collider a, Collider b) =>
         a.GetInstanceID() <= b.GetInstanceID() ? (a, b) : (b, a);
@@ -78,10 +73,6 @@ public static class Physics
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Nearest(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
 
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
@@ -100,10 +91,6 @@ public static class Physics
         Vector3 d = end - start;
         return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
     }
-
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Linecast(start, end, out _, layerMask, queryTriggerInteraction);
 
     private static bool Nearest(List<RaycastHit> hits, out RaycastHit nearest)
     {

@@ -152,45 +152,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    /// <summary>Angle in degrees between two rotations.</summary>
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-        return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        a = a.normalized;
-        b = b.normalized;
-        float dot = Dot(a, b);
-        // Take the short way round.
-        if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
-        if (dot > 0.9995f) return LerpUnclamped(a, b, t);
-        double theta = Math.Acos(dot);
-        double sin = Math.Sin(theta);
-        float wa = (float)(Math.Sin((1 - t) * theta) / sin);
-        float wb = (float)(Math.Sin(t * theta) / sin);
-        return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
-    }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
-    private static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-    }
-
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        if (angle == 0f) return to;
-        return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-    }
-
     public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
         lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
         lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,

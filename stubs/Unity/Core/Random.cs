@@ -7,9 +7,6 @@ public static class Random
 {
     private static System.Random rng = new System.Random(12345);
 
-    /// <summary>Restarts the sequence (tests use this for repeatable runs).</summary>
-    public static void InitState(int seed) => rng = new System.Random(seed);
-
     /// <summary>A float in [0, 1], both ends included as in Unity.</summary>
     public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);
 
@@ -33,16 +30,4 @@ public static class Random
     }
 
     public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-
-    public static Vector2 insideUnitCircle
-    {
-        get
-        {
-            float a = Range(0f, 2f * Mathf.PI);
-            float r = Mathf.Sqrt(value);
-            return new Vector2(r * Mathf.Cos(a), r * Mathf.Sin(a));
-        }
-    }
-
-    public static Quaternion rotation => Quaternion.LookRotation(onUnitSphere, onUnitSphere);
 }

@@ -1,27 +1,10 @@
-// Stand-in for Unity's Rect: a 2D rectangle given by position and size.
+// Stand-in for Unity's Rect: a 2D rectangle given by position and size. Nothing reads one back (nothing is drawn),
+// so it keeps none of them.
 namespace UnityEngine;
 
 public struct Rect
 {
-    public float x;
-    public float y;
-    public float width;
-    public float height;
-
     public Rect(float x, float y, float width, float height)
     {
-        this.x = x;
-        this.y = y;
-        this.width = width;
-        this.height = height;
     }
-
-    public Vector2 position => new Vector2(x, y);
-    public Vector2 size => new Vector2(width, height);
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
-
-    public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
 }

@@ -17,8 +17,6 @@ public static class Resources
     public static T Load<T>(string path) where T : Object =>
         path != null && assets.TryGetValue(path, out Object o) && Object.IsAlive(o) ? o as T : null;
 
-    public static Object Load(string path) => Load<Object>(path);
-
     internal static void ForgetDestroyed()
     {
         foreach (string key in assets.Where(kv => !Object.IsAlive(kv.Value)).Select(kv => kv.Key).ToList()) assets.Remove(key);

@@ -6,24 +6,13 @@ namespace UnityEngine;
 public enum CollisionDetectionMode
 {
     Discrete = 0,
-    Continuous = 1,
     ContinuousDynamic = 2,
-    ContinuousSpeculative = 3,
 }
 
 public enum RigidbodyInterpolation
 {
     None = 0,
     Interpolate = 1,
-    Extrapolate = 2,
-}
-
-public enum ForceMode
-{
-    Force = 0,
-    Impulse = 1,
-    VelocityChange = 2,
-    Acceleration = 5,
 }
 
 public sealed class Rigidbody : Component
@@ -45,7 +34,6 @@ public sealed class Rigidbody : Component
     public CollisionDetectionMode collisionDetectionMode { get; set; }
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
     /// <summary>The middle of the body's solid colliders (Unity derives the centre of mass from them), else its position.</summary>
     public Vector3 worldCenterOfMass
@@ -67,19 +55,6 @@ public sealed class Rigidbody : Component
     // MovePosition/MoveRotation take effect at the next fixed step, as a physics move does.
     public void MovePosition(Vector3 position) => pendingPosition = position;
     public void MoveRotation(Quaternion rot) => pendingRotation = rot;
-
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-    {
-        if (isKinematic) return;
-        float dt = Time.fixedDeltaTime;
-        linearVelocity += mode switch
-        {
-            ForceMode.Force => force / mass * dt,
-            ForceMode.Acceleration => force * dt,
-            ForceMode.Impulse => force / mass,
-            _ => force,
-        };
-    }
 
     internal void Step(float dt)
     {

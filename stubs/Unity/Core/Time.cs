@@ -14,10 +14,8 @@ public static class Time
     public static float time => inFixedStep ? fixedClock : frameTime;
     public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime => fixedClock;
     public static float unscaledTime => frameTime;
     public static float unscaledDeltaTime => frameDelta;
-    public static float realtimeSinceStartup => frameTime;
     public static int frameCount => frames;
 
     internal static void BeginFrame(float dt)

@@ -38,7 +38,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
     // ---- world ----
 
@@ -82,10 +81,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
     public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-    public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
     // ---- turning ----
 
@@ -97,22 +92,6 @@ public class Transform : Component, IEnumerable
         Quaternion turn = Quaternion.Euler(eulers);
         if (relativeTo == Space.Self) localRotation = m_LocalRotation * turn;
         else rotation = turn * rotation;
-    }
-
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) rotation = rotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-    {
-        Vector3 dir = worldPosition - position;
-        if (dir.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(dir, worldUp);
     }
 
     // ---- hierarchy ----
@@ -132,12 +111,6 @@ public class Transform : Component, IEnumerable
             return t;
         }
     }
-
-    public int childCount => m_Children.Count;
-
-    public Transform GetChild(int index) => m_Children[index];
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     /// <summary>
     /// Moves this transform under <paramref name="parent"/>; with worldPositionStays the world pose is kept,
@@ -233,7 +206,6 @@ public sealed class RectTransform : Transform
     public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
     public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
     public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
-    public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
 
     // The edges relative to the anchors; setting one edge keeps the other where it is, as in Unity.
     public Vector2 offsetMin

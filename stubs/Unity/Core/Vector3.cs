@@ -13,7 +13,6 @@ public struct Vector3 : IEquatable<Vector3>
     public float z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
     public float this[int index]
     {
@@ -34,7 +33,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
     public static Vector3 down => new Vector3(0f, -1f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
@@ -83,24 +81,11 @@ public struct Vector3 : IEquatable<Vector3>
         return (float)Math.Acos(dot) * Mathf.Rad2Deg;
     }
 
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-    {
-        float angle = Angle(from, to);
-        return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
-    }
-
     public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
     {
         float sqr = vector.sqrMagnitude;
         if (sqr > maxLength * maxLength) return vector / (float)Math.Sqrt(sqr) * maxLength;
         return vector;
-    }
-
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-    {
-        float sqr = Dot(onNormal, onNormal);
-        if (sqr < Mathf.Epsilon) return zero;
-        return onNormal * (Dot(vector, onNormal) / sqr);
     }
 
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
@@ -137,15 +122,6 @@ public struct Vector3 : IEquatable<Vector3>
         }
         Vector3 dir = Quaternion.AngleAxis(maxRadiansDelta * Mathf.Rad2Deg, axis.normalized) * from;
         return dir * newMag;
-    }
-
-    public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float am = a.magnitude, bm = b.magnitude;
-        if (am < 1E-05f || bm < 1E-05f) return Lerp(a, b, t);
-        Vector3 dir = RotateTowards(a, b, (float)Math.Acos(Mathf.Clamp(Dot(a / am, b / bm), -1f, 1f)) * t, 0f).normalized;
-        return dir * Mathf.Lerp(am, bm, t);
     }
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

@@ -74,7 +74,6 @@ public sealed class AudioSource : Behaviour
     public float volume { get; set; } = 1f;
     public float pitch { get; set; } = 1f;
     public bool loop { get; set; }
-    public float spatialBlend { get; set; }
 
     // True while the clip would still be sounding: until its length, stretched by
     // the pitch, has passed on Time.time; a looping clip until Stop. A disabled or inactive source

@@ -4,8 +4,6 @@ namespace UnityEngine;
 public enum RenderMode
 {
     ScreenSpaceOverlay = 0,
-    ScreenSpaceCamera = 1,
-    WorldSpace = 2,
 }
 
 // A canvas lays out by RectTransform, so adding one swaps the object's Transform for it (as in Unity).

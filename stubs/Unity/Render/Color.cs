@@ -1,6 +1,5 @@
 // Stand-in for Unity's Color and Color32: the colour structs, with Unity's arithmetic and clamped Lerp.
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
@@ -54,10 +53,6 @@ public struct Color : IEquatable<Color>
     public override bool Equals(object other) => other is Color c && Equals(c);
 
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-
-    // Unity's format, so log lines that print a colour read the same.
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 // Byte colour (0..255 per channel), as textures store it.
@@ -76,14 +71,6 @@ public struct Color32
         this.a = a;
     }
 
-    // Texture2D keeps float colours; these convert between the two as Unity does (rounding,
-    // clamped to the byte range).
-    public static implicit operator Color32(Color c) =>
-        new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-
+    // Texture2D keeps float colours, so SetPixels32 converts through this.
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-    private static byte ToByte(float v) => (byte)Math.Round((v < 0f ? 0f : (v > 1f ? 1f : v)) * 255f);
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Material, Shader and MaterialPropertyBlock: holders of the values set on them.
+// Stand-in for Unity's Material, Shader and MaterialPropertyBlock: a material holds the values set on it.
 // Nothing is drawn, so a shader is only a name and a material only a bag of named properties.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -38,10 +38,7 @@ public sealed class Shader : Object
 
 public enum MaterialGlobalIlluminationFlags
 {
-    None = 0,
     RealtimeEmissive = 1,
-    BakedEmissive = 2,
-    AnyEmissive = 3,
     EmissiveIsBlack = 4,
 }
 
@@ -54,7 +51,6 @@ public class Material : Object
     private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
     private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
     private readonly Dictionary<string, Vector2> textureOffsets = new Dictionary<string, Vector2>();
-    private readonly HashSet<string> keywords = new HashSet<string>();
     private int customRenderQueue = -1;
 
     // The renderer that made this material as its own instance through Renderer.material, so that a
@@ -80,7 +76,6 @@ public class Material : Object
         floats = new Dictionary<string, float>(source.floats);
         textures = new Dictionary<string, Texture>(source.textures);
         textureOffsets = new Dictionary<string, Vector2>(source.textureOffsets);
-        keywords = new HashSet<string>(source.keywords);
         customRenderQueue = source.customRenderQueue;
         globalIlluminationFlags = source.globalIlluminationFlags;
     }
@@ -126,8 +121,6 @@ public class Material : Object
 
     public void SetFloat(string name, float value) => floats[name] = value;
 
-    public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
-
     public void SetTexture(string name, Texture value) => textures[name] = value;
 
     public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
@@ -143,33 +136,17 @@ public class Material : Object
 
     public Vector2 GetTextureOffset(string name) => textureOffsets.TryGetValue(name, out Vector2 v) ? v : new Vector2(0f, 0f);
 
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    // Keywords only pick shader variants, and nothing is drawn or reads them back, so they are not kept.
+    public void EnableKeyword(string keyword)
+    {
+    }
 }
 
-// Per-renderer overrides that leave the shared material untouched.
+// Per-renderer overrides that leave the shared material untouched. Nothing is drawn and nothing reads them back,
+// so a block keeps none of the values set on it.
 public sealed class MaterialPropertyBlock
 {
-    private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-
-    public bool isEmpty => colors.Count == 0;
-
-    public void SetColor(string name, Color value) => colors[name] = value;
-
-    public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-
-    // Renderer.SetPropertyBlock and GetPropertyBlock copy the values across, as Unity's do.
-    internal void CopyFrom(MaterialPropertyBlock other)
+    public void SetColor(string name, Color value)
     {
-        colors.Clear();
-        if (other == null)
-        {
-            return;
-        }
-        foreach (KeyValuePair<string, Color> entry in other.colors)
-        {
-            colors[entry.Key] = entry.Value;
-        }
     }
 }

@@ -11,7 +11,6 @@ public sealed class Mesh : Object
     private Vector3[] m_Vertices = new Vector3[0];
     private Vector3[] m_Normals = new Vector3[0];
     private Color[] m_Colors = new Color[0];
-    private readonly Dictionary<int, Vector2[]> m_UVs = new Dictionary<int, Vector2[]>();
     // One triangle list per submesh; a new mesh has one, empty.
     private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
     private Bounds m_Bounds;
@@ -101,18 +100,9 @@ public sealed class Mesh : Object
 
     public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
 
+    // Nothing is drawn and nothing reads the UVs back, so they are not kept.
     public void SetUVs(int channel, List<Vector2> uvs)
     {
-        m_UVs[channel] = uvs == null ? new Vector2[0] : uvs.ToArray();
-    }
-
-    public void GetUVs(int channel, List<Vector2> uvs)
-    {
-        uvs.Clear();
-        if (m_UVs.TryGetValue(channel, out Vector2[] stored))
-        {
-            uvs.AddRange(stored);
-        }
     }
 
     public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);

@@ -21,7 +21,6 @@ public enum ParticleSystemSimulationSpace
 public enum ParticleSystemStopBehavior
 {
     StopEmittingAndClear = 0,
-    StopEmitting = 1,
 }
 
 // Unity adds the renderer together with the system.

@@ -41,12 +41,6 @@ public sealed partial class ParticleSystem
 
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
-        public float constant => m_ConstantMax;
-        public float constantMin => m_ConstantMin;
-        public float constantMax => m_ConstantMax;
-        public float curveMultiplier => m_CurveMultiplier;
-        public AnimationCurve curve => m_Curve;
-
         // The largest value it can take, used as a particle's lifetime when counting particles.
         internal float Longest
         {
@@ -66,42 +60,25 @@ public sealed partial class ParticleSystem
         }
     }
 
-    // A colour that may be fixed, a random pick between two colours, or a gradient.
+    // A colour that may be fixed, a random pick between two colours, or a gradient. Nothing is drawn and nothing
+    // reads it back, so it keeps none of them.
     public struct MinMaxGradient
     {
-        private Color m_ColorMin;
-        private Color m_ColorMax;
-        private Gradient m_Gradient;
-
         public MinMaxGradient(Color color)
         {
-            m_ColorMin = color;
-            m_ColorMax = color;
-            m_Gradient = null;
         }
 
         public MinMaxGradient(Color min, Color max)
         {
-            m_ColorMin = min;
-            m_ColorMax = max;
-            m_Gradient = null;
         }
 
         public MinMaxGradient(Gradient gradient)
         {
-            m_ColorMin = Color.white;
-            m_ColorMax = Color.white;
-            m_Gradient = gradient;
         }
 
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
 
         public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-
-        public Color color => m_ColorMax;
-        public Color colorMin => m_ColorMin;
-        public Color colorMax => m_ColorMax;
-        public Gradient gradient => m_Gradient;
     }
 
     // A number of particles let out at once, at a time after the system starts.

@@ -8,7 +8,6 @@ namespace UnityEngine;
 public class Renderer : Component
 {
     private Material[] materials = new Material[0];
-    private MaterialPropertyBlock propertyBlock;
 
     // A renderer's own switch; unlike a Behaviour it has no messages to stop.
     public bool enabled { get; set; } = true;
@@ -62,21 +61,9 @@ public class Renderer : Component
         set => sharedMaterial = value;
     }
 
-    // The block's values are copied in, so later changes to the block need another call (as in Unity).
+    // Nothing is drawn and nothing reads a renderer's block back, so it is not kept.
     public void SetPropertyBlock(MaterialPropertyBlock properties)
     {
-        if (properties == null || properties.isEmpty)
-        {
-            propertyBlock = null;
-            return;
-        }
-        propertyBlock = new MaterialPropertyBlock();
-        propertyBlock.CopyFrom(properties);
-    }
-
-    public void GetPropertyBlock(MaterialPropertyBlock dest)
-    {
-        dest.CopyFrom(propertyBlock);
     }
 }
 
@@ -142,8 +129,6 @@ public sealed class LineRenderer : Renderer
     {
         Array.Copy(positions, this.positions, Math.Min(positions.Length, this.positions.Length));
     }
-
-    public Vector3 GetPosition(int index) => positions[index];
 }
 
 public sealed class TrailRenderer : Renderer

@@ -11,9 +11,7 @@ public enum TextureFormat
 
 public enum FilterMode
 {
-    Point = 0,
     Bilinear = 1,
-    Trilinear = 2,
 }
 
 public enum TextureWrapMode
@@ -27,9 +25,6 @@ public class Texture : Object
     // Unity's defaults for a new texture.
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-
-    public virtual int width => 0;
-    public virtual int height => 0;
 }
 
 public sealed class Texture2D : Texture
@@ -47,9 +42,6 @@ public sealed class Texture2D : Texture
         pixels = new Color[m_Width * m_Height];
     }
 
-    public override int width => m_Width;
-    public override int height => m_Height;
-
     // Rows run from the bottom (y = 0) up, as in Unity. A pixel outside the texture is ignored.
     public void SetPixel(int x, int y, Color color)
     {
@@ -58,18 +50,6 @@ public sealed class Texture2D : Texture
             return;
         }
         pixels[y * m_Width + x] = color;
-    }
-
-    // Outside the texture the wrap mode decides which pixel is read, as Unity's GetPixel does.
-    public Color GetPixel(int x, int y)
-    {
-        if (m_Width == 0 || m_Height == 0)
-        {
-            return Color.clear;
-        }
-        x = Wrap(x, m_Width);
-        y = Wrap(y, m_Height);
-        return pixels[y * m_Width + x];
     }
 
     // The whole texture at once, row by row from the bottom; Unity rejects an array of another size.
@@ -98,23 +78,13 @@ public sealed class Texture2D : Texture
         pixels = next;
     }
 
-    // Uploading to the GPU has no counterpart here; the pixels stay readable.
+    // Uploading to the GPU has no counterpart here.
     public void Apply()
     {
     }
 
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
     {
-    }
-
-    private int Wrap(int v, int size)
-    {
-        if (wrapMode == TextureWrapMode.Clamp)
-        {
-            return v < 0 ? 0 : (v >= size ? size - 1 : v);
-        }
-        int m = v % size;
-        return m < 0 ? m + size : m;
     }
 }
 
