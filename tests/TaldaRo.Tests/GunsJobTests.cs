@@ -169,9 +169,13 @@ public class GunsJobTests
     public void IcicleImpactStunsLikeTheSledgehammerAndTumblesTheTeammateItHits()
     {
         World.Fresh();
+        // Icicles fly at the crosshair's point on the world behind a player, fanned round the tip: with the wall just
+        // behind the teammate, every icicle of the fan meets them.
+        Teammate.transform.position = new Vector3(-6.5f, 0f, 9.3f);
         World.SpawnHeld("Frost Wand");
         AimAndUse(Teammate.PlayerVisionTarget.VisionTransform.position);
-        StandInEngine.Run(1.3f);
+        for (int i = 0; i < 180 && Teammate.playerHealth.health == 100; i++) StandInEngine.Step();
+        StandInEngine.Run(0.1f);
 
         Assert.True(Teammate.playerHealth.health < 100);
         Assert.True(Teammate.tumble.isTumbling);
