@@ -179,6 +179,8 @@ internal class IceWall : MonoBehaviour
         foreach (var enemy in seen)
         {
             trapped.Add(enemy);
+            // Ice puts out fire: a burning captive stops burning, whatever the elemental guard says.
+            Elements.IceOn(enemy, true);
             // The delay of 0 encases the enemy at once. The casing is kept so Break can shatter
             // it.
             casings.Add(IceEncasement.Encase(enemy, shatter, 0f));   // holds from the first frame

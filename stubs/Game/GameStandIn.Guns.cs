@@ -4,32 +4,18 @@ using UnityEngine;
 
 public static partial class GameStandIn
 {
-    // The shotgun: a spread of pellets, a few shots to a battery.
-    private static GameObject BuildShotgun()
-    {
-        GameObject go = BuildGun("Item Gun Shotgun", "Shotgun", 3000f, 4500f, batteryBars: 4, bullets: 6,
-            spread: 6f, shootTime: 0.2f, cooldown: 1f, length: 1f);
-        ItemGun gun = go.GetComponent<ItemGun>();
-        gun.enemyDamage = 25;
-        gun.playerDamage = 10;
-        return go;
-    }
+    // The shotgun: a few shots to a battery.
+    private static GameObject BuildShotgun() =>
+        BuildGun("Item Gun Shotgun", "Shotgun", 3000f, 4500f, batteryBars: 4, shootTime: 0.2f, cooldown: 1f, length: 1f);
 
-    // The handgun: one bullet, more shots to a battery, cheaper.
-    private static GameObject BuildHandgun()
-    {
-        GameObject go = BuildGun("Item Gun Handgun", "Handgun", 1000f, 2000f, batteryBars: 10, bullets: 1,
-            spread: 1f, shootTime: 0.1f, cooldown: 0.3f, length: 0.45f);
-        ItemGun gun = go.GetComponent<ItemGun>();
-        gun.enemyDamage = 40;
-        gun.playerDamage = 15;
-        return go;
-    }
+    // The handgun: more shots to a battery, cheaper.
+    private static GameObject BuildHandgun() =>
+        BuildGun("Item Gun Handgun", "Handgun", 1000f, 2000f, batteryBars: 10, shootTime: 0.1f, cooldown: 0.3f, length: 0.45f);
 
     // A battery gun pointing along +z: "Mesh", "Colliders" (four boxes: stock, body, barrel, grip), "Force Grab
     // Point" (where the hand holds it), the muzzle at the front, and a bars indicator. Each shot spends one bar.
     private static GameObject BuildGun(string prefabName, string displayName, float priceMin, float priceMax,
-        int batteryBars, int bullets, float spread, float shootTime, float cooldown, float length)
+        int batteryBars, float shootTime, float cooldown, float length)
     {
         GameObject go = NewPrefab(prefabName, "PhysGrabObject");
         AddGrabObject(go, mass: 1f);
@@ -57,8 +43,6 @@ public static partial class GameStandIn
 
         ItemGun gun = go.AddComponent<ItemGun>();
         gun.gunMuzzle = muzzle.transform;
-        gun.numberOfBullets = bullets;
-        gun.gunRandomSpread = spread;
         gun.shootTime = shootTime;
         gun.shootCooldown = cooldown;
         gun.batteryDrainFullBar = true;

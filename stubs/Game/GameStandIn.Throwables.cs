@@ -47,7 +47,7 @@ public static partial class GameStandIn
         return go;
     }
 
-    // A small round grenade with a throw line, armed by use and going off by the parts added after.
+    // A small round grenade with a throw line, its kind given by the part added after.
     private static GameObject BuildGrenade(string prefabName, string displayName, float priceMin, float priceMax,
         Color color)
     {

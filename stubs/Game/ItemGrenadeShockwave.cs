@@ -6,13 +6,4 @@ public class ItemGrenadeShockwave : MonoBehaviour
     // The shockwave spawned when the grenade goes off: an object whose HurtCollider (with a sphere trigger) stuns
     // and shoves what it overlaps and ends on its own timer. The plug-in copies that HurtCollider for its blasts.
     public GameObject shockwavePrefab;
-
-    // Called by ItemGrenade when the grenade goes off.
-    public void Explosion(Vector3 position)
-    {
-        if (shockwavePrefab == null)
-            return;
-        GameObject wave = Instantiate(shockwavePrefab, position, Quaternion.identity);
-        wave.SetActive(true);
-    }
 }

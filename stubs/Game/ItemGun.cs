@@ -13,9 +13,6 @@ public class ItemGun : MonoBehaviour
     internal const int StateShooting = 3;
     internal const int StateCooldown = 4;
 
-    // How far a hitscan bullet reaches.
-    private const float BulletRange = 50f;
-
     // How long the wind-up lasts for a gun with hasBuildUp.
     private const float BuildUpTime = 0.3f;
 
@@ -24,6 +21,7 @@ public class ItemGun : MonoBehaviour
 
     public float shootTime = 0.1f;
     public float shootCooldown = 0.5f;
+    // Hitscan bullets a shot and their spread in degrees: the plug-in's guns set none, so the stand-in fires none.
     public int numberOfBullets = 1;
     public Transform gunMuzzle;
     public Sound soundShoot = new Sound();
@@ -36,7 +34,6 @@ public class ItemGun : MonoBehaviour
     public bool batteryDrainFullBar;
     public int batteryDrainFullBars = 1;
 
-    // Spread of the bullets in degrees around the muzzle's forward.
     public float gunRandomSpread;
 
     // The kick, the camera shake and the misfire chance are felt in the game, not simulated by the stand-in; the
@@ -51,10 +48,6 @@ public class ItemGun : MonoBehaviour
     // One shot per use of the item. Every use fires once in the stand-in either way; the plug-in sets it.
     public bool hasOneShot = true;
 
-    // What each bullet does to what it hits.
-    internal int enemyDamage = 20;
-    internal int playerDamage = 10;
-
     // Read by name by the plug-in (see the State constants).
     private int stateCurrent;
     private float stateTimer;
@@ -62,7 +55,6 @@ public class ItemGun : MonoBehaviour
     private ItemBattery battery;
     private ItemToggle toggle;
     private PhotonView photonView;
-    private PhysGrabObject physGrabObject;
     private bool lastToggle;
 
     private void Awake()
@@ -74,7 +66,6 @@ public class ItemGun : MonoBehaviour
         if (toggle != null)
             lastToggle = toggle.toggleState;
         photonView = GetComponent<PhotonView>();
-        physGrabObject = GetComponent<PhysGrabObject>();
     }
 
     private void Update()
@@ -112,8 +103,7 @@ public class ItemGun : MonoBehaviour
         return true;
     }
 
-    // Everyone: the shot itself, sent by the master. The flash and the sounds are for everyone; the bullets hurt
-    // only on the master, which owns the damage. Kept out of line so that Harmony patches on it take; the
+    // Everyone: the shot itself, sent by the master: the flash and the sounds. Kept out of line so that Harmony patches on it take; the
     // PhotonMessageInfo parameter is named _info as the plug-in's postfix binds it by that name.
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -123,9 +113,6 @@ public class ItemGun : MonoBehaviour
         soundShoot?.Play(muzzle);
         soundShootGlobal?.Play(muzzle);
         MuzzleFlash();
-        bool hurts = SemiFunc.IsMasterClientOrSingleplayer();
-        for (int i = 0; i < numberOfBullets; i++)
-            ShootBullet(muzzle, hurts);
     }
 
     // A brief light at the muzzle. Kept out of line so that Harmony patches on it take (the plug-in replaces it).
@@ -201,56 +188,5 @@ public class ItemGun : MonoBehaviour
                 stateCurrent = HasCharge ? StateIdle : StateOutOfAmmo;
                 break;
         }
-    }
-
-    // One hitscan bullet along the muzzle's forward, spread at random, stopping at the first thing that is not the
-    // gun itself or the player holding it.
-    private void ShootBullet(Transform muzzle, bool hurts)
-    {
-        // The spread is turned in the muzzle's own frame, so it scatters around where the gun points.
-        Quaternion spread = Quaternion.Euler(Random.Range(-gunRandomSpread, gunRandomSpread),
-            Random.Range(-gunRandomSpread, gunRandomSpread), 0f);
-        Vector3 direction = (muzzle.rotation * (spread * Vector3.forward)).normalized;
-
-        int mask = LayerMask.GetMask("Default", "Player", "PhysGrabObject", "PhysGrabObjectCart", "PhysGrabObjectHinge",
-            "StaticGrabObject", "Enemy");
-        RaycastHit[] hits = Physics.RaycastAll(muzzle.position, direction, BulletRange, mask,
-            QueryTriggerInteraction.Ignore);
-        Transform holder = Holder != null ? Holder.transform : null;
-        RaycastHit nearest = default;
-        bool any = false;
-        foreach (RaycastHit hit in hits)
-        {
-            Collider c = hit.collider;
-            if (c == null || c.transform.IsChildOf(transform) || (holder != null && c.transform.IsChildOf(holder)))
-                continue;
-            if (!any || hit.distance < nearest.distance)
-            {
-                nearest = hit;
-                any = true;
-            }
-        }
-        if (any && hurts)
-            HurtWhatWasHit(nearest.collider, nearest.point, direction);
-    }
-
-    private PlayerAvatar Holder =>
-        physGrabObject != null && physGrabObject.playerGrabbing.Count > 0 && physGrabObject.playerGrabbing[0] != null
-            ? physGrabObject.playerGrabbing[0].playerAvatar
-            : null;
-
-    // A player takes playerDamage and an enemy enemyDamage, told apart as HurtCollider tells them apart.
-    private void HurtWhatWasHit(Collider hit, Vector3 point, Vector3 direction)
-    {
-        HurtCollider.Resolve(hit, out PlayerAvatar player, out Enemy enemy, out PhysGrabObject _);
-        if (player != null)
-        {
-            if (player.playerHealth != null && !player.deadSet)
-                player.playerHealth.HurtOther(playerDamage, point, false, -1, false);
-            return;
-        }
-        EnemyHealth health = enemy == null ? null : enemy.Health != null ? enemy.Health : enemy.GetComponent<EnemyHealth>();
-        if (health != null)
-            health.Hurt(enemyDamage, direction);
     }
 }

@@ -27,13 +27,6 @@ public class PhysGrabObject : MonoBehaviour
     private float zeroGravityTimer;
     private float grabDisableTimer;
 
-    // The lowest point of the object's colliders last frame, for landing (see Land).
-    private Vector3 lastBottom;
-    private bool hasLastBottom;
-
-    // How far above a body's previous bottom the landing check starts, so a body resting on a surface finds it.
-    private const float LandingSkin = 0.05f;
-
     // What the body was before something held or floated it, to give it back afterwards.
     private bool wasKinematic;
     private bool wasUsingGravity;
@@ -56,7 +49,6 @@ public class PhysGrabObject : MonoBehaviour
         grabbed = playerGrabbing.Count > 0;
         heldByLocalPlayer = HeldBy(PlayerAvatar.instance);
         UpdateBody();
-        Land();
     }
 
     // After everyone's Update, so the object is where its holder looks this frame (players turn in Update).
@@ -133,58 +125,6 @@ public class PhysGrabObject : MonoBehaviour
         grabbed = false;
         heldByLocalPlayer = false;
         UpdateBody();
-    }
-
-    // The stand-in's bodies never collide, so a loose object would fall through the floor. Each frame, one that
-    // went down is stopped on the first level surface (Default, StaticGrabObject, PhysGrabObjectHinge) its bottom
-    // passed since the frame before, as if it had landed there.
-    private void Land()
-    {
-        if (rb == null || rb.isKinematic || !Bottom(out Vector3 bottom))
-        {
-            hasLastBottom = false;
-            return;
-        }
-        float top = hasLastBottom ? Mathf.Max(lastBottom.y, bottom.y) : bottom.y;
-        lastBottom = bottom;
-        hasLastBottom = true;
-        if (rb.linearVelocity.y > 0f)
-            return;
-        var start = new Vector3(bottom.x, top + LandingSkin, bottom.z);
-        int mask = LayerMask.GetMask("Default", "StaticGrabObject", "PhysGrabObjectHinge");
-        float nearest = float.MaxValue;
-        foreach (RaycastHit hit in Physics.RaycastAll(start, Vector3.down, start.y - bottom.y, mask,
-                     QueryTriggerInteraction.Ignore))
-            if (hit.collider != null && !hit.collider.transform.IsChildOf(transform) && hit.distance < nearest)
-                nearest = hit.distance;
-        if (nearest == float.MaxValue)
-            return;
-        float surface = start.y - nearest;
-        transform.position += Vector3.up * (surface - bottom.y);
-        lastBottom.y = surface;
-        rb.linearVelocity = Vector3.zero;
-        rb.angularVelocity = Vector3.zero;
-    }
-
-    // The middle of the underside of the object's solid colliders.
-    private bool Bottom(out Vector3 bottom)
-    {
-        bottom = default;
-        bool any = false;
-        Bounds all = default;
-        foreach (Collider c in GetComponentsInChildren<Collider>())
-        {
-            if (!c.enabled || c.isTrigger)
-                continue;
-            if (!any)
-                all = c.bounds;
-            else
-                all.Encapsulate(c.bounds);
-            any = true;
-        }
-        if (any)
-            bottom = new Vector3(all.center.x, all.min.y, all.center.z);
-        return any;
     }
 
     private bool HeldBy(PlayerAvatar player)

@@ -1,4 +1,4 @@
-// Stand-in for the host game's PlayerController: moves the local player (walking, shoves, falling) inside the level.
+// Stand-in for the host game's PlayerController: moves the local player (shoves, falling) inside the level.
 using UnityEngine;
 
 // On the local player's root. The stand-in moves the player itself, with its own velocity, rather than through a
@@ -21,7 +21,6 @@ public class PlayerController : MonoBehaviour
     private const float BodyHeight = 1.8f;
 
     private Vector3 velocity;
-    private float inputDisableTimer;
     private PlayerAvatar avatar;
 
     private void Awake()
@@ -51,17 +50,9 @@ public class PlayerController : MonoBehaviour
     }
 
     // No walking for this many seconds from now (the Friendship Cannon renews it each frame while someone rides).
+    // The stand-in has no walking (the start program moves players with `place`), so there is nothing to disable.
     public void InputDisable(float time)
     {
-        inputDisableTimer = Mathf.Max(inputDisableTimer, time);
-    }
-
-    private void Update()
-    {
-        if (inputDisableTimer > 0f)
-        {
-            inputDisableTimer = Mathf.Max(0f, inputDisableTimer - Time.deltaTime);
-        }
     }
 
     private void FixedUpdate()
@@ -75,11 +66,11 @@ public class PlayerController : MonoBehaviour
         }
 
         Vector3 position = transform.position;
-        position += (velocity + Walk()) * dt;
+        position += velocity * dt;
 
-        // Falling back to the floor after a shove upward.
+        // Falling back to the floor (its top is at y 0) after a shove upward.
         LevelGenerator level = LevelGenerator.Instance;
-        float floor = level != null ? level.FloorHeight : 0f;
+        const float floor = 0f;
         if (position.y > floor)
         {
             velocity.y -= Gravity * dt;
@@ -116,28 +107,5 @@ public class PlayerController : MonoBehaviour
             }
         }
         transform.position = position;
-    }
-
-    // W/A/S/D walk along the view's heading at MoveSpeed, unless input is disabled.
-    private Vector3 Walk()
-    {
-        if (inputDisableTimer > 0f || avatar == null || avatar.localCamera == null)
-        {
-            return Vector3.zero;
-        }
-        Vector3 forward = avatar.localCamera.GetOverrideTransform().forward;
-        forward.y = 0f;
-        if (forward.sqrMagnitude < 1e-4f)
-        {
-            return Vector3.zero;
-        }
-        forward.Normalize();
-        Vector3 right = Vector3.Cross(Vector3.up, forward);
-        Vector3 move = Vector3.zero;
-        if (Input.GetKey(KeyCode.W)) move += forward;
-        if (Input.GetKey(KeyCode.S)) move -= forward;
-        if (Input.GetKey(KeyCode.D)) move += right;
-        if (Input.GetKey(KeyCode.A)) move -= right;
-        return move.sqrMagnitude > 0f ? move.normalized * MoveSpeed : Vector3.zero;
     }
 }

@@ -10,9 +10,8 @@ public class PlayerTumble : MonoBehaviour
     public Rigidbody rb;
     public PlayerAvatar playerAvatar;
 
-    // The body's size (LevelGenerator gives it a sphere collider of this radius) and how fast it slides to a stop.
+    // The body's size (LevelGenerator gives it a sphere collider of this radius).
     private const float BodyRadius = 0.4f;
-    private const float FloorFriction = 4f;
 
     // Where the body sits under the player while standing; kept so the player can be placed back around it.
     private Vector3 restLocalPosition;
@@ -64,7 +63,7 @@ public class PlayerTumble : MonoBehaviour
     {
         if (isTumbling)
         {
-            KeepInRoom(Time.fixedDeltaTime);
+            KeepInRoom();
         }
     }
 
@@ -77,14 +76,14 @@ public class PlayerTumble : MonoBehaviour
         Refresh();
         if (isTumbling)
         {
-            KeepInRoom(0f);
+            KeepInRoom();
             Follow();
         }
     }
 
-    // The stand-in's bodies never collide, so the loose body is kept inside the level's room here: it lands on
-    // the floor (sliding to a stop), and walls and ceiling stop it. dt is the time to apply floor friction for.
-    private void KeepInRoom(float dt)
+    // The stand-in's bodies only land, so the loose body is kept inside the level's room here: walls and ceiling
+    // stop it.
+    private void KeepInRoom()
     {
         LevelGenerator level = LevelGenerator.Instance;
         if (rb == null || rb.isKinematic || level == null)
@@ -93,16 +92,6 @@ public class PlayerTumble : MonoBehaviour
         }
         Vector3 p = rb.position;
         Vector3 v = rb.linearVelocity;
-        float floor = level.FloorHeight + BodyRadius;
-        // On the floor within a hair: placing the player around the body rounds its height by a float's last bit.
-        if (p.y <= floor + 0.001f)
-        {
-            p.y = Mathf.Max(p.y, floor);
-            v.y = Mathf.Max(0f, v.y);
-            float keep = Mathf.Max(0f, 1f - FloorFriction * dt);
-            v.x *= keep;
-            v.z *= keep;
-        }
         float top = level.CeilingHeight - BodyRadius;
         if (p.y > top)
         {

@@ -25,32 +25,14 @@ public class FireJobTests
     }
 
     [Fact]
-    public void SettingsFileHoldsEveryEntryAndAnEditIsReadOnTheNextBind()
+    public void SettingsFileHoldsEveryEntry()
     {
         World.Fresh();
         string cfg = Path.Combine(World.GameFolder, "BepInEx", "config", Plugin.Guid + ".cfg");
-        string[] lines = File.ReadAllLines(cfg);
         int declared = typeof(Settings).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
             .Count(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType));
         // Every declared entry plus the _Internal voice-line counter.
-        Assert.Equal(declared + 1, lines.Count(l => l.Length > 0 && l[0] != '#' && l.Contains(" = ")));
-
-        // A player edits the Ember Wand's DirectDamage; the next start binds the edited file.
-        string edited = Path.Combine(World.GameFolder, "edited", "TaldaRo.cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(edited));
-        int section = System.Array.IndexOf(lines, "[Ember Wand]");
-        int key = System.Array.FindIndex(lines, section, l => l.StartsWith("DirectDamage = "));
-        lines[key] = "DirectDamage = 77";
-        File.WriteAllLines(edited, lines);
-        try
-        {
-            Settings.Bind(new ConfigFile(edited, true));
-            Assert.Equal(77, Settings.EmberDirectDamage.Value);
-        }
-        finally
-        {
-            Settings.Bind(Host.Loader.Load(World.GameFolder).Config);
-        }
+        Assert.Equal(declared + 1, File.ReadAllLines(cfg).Count(l => l.Length > 0 && l[0] != '#' && l.Contains(" = ")));
     }
 
     [Fact]

@@ -65,11 +65,13 @@ public class FrostHealLightningJobTests
         Arm(Settings.FrostStaffLookUpAngle.Value, Settings.FrostStaffChargeUpSeconds.Value);
         World.Aim(new Vector3(0f, 0f, 3f));   // the floor under the enemy, beside it
         StandInEngine.Run(0.2f);
+        // A burning enemy: the rising wall puts it out, even within the grace that fire holds against ice.
+        Burning.Ignite(enemy);
         me.physGrabber.UseHeldItem();
         StandInEngine.Run(1f);
 
         Assert.Equal(200 - Settings.FrostStaffWallImpactDamage.Value, enemy.Health.health);
-        Assert.True(IceEncasement.IsEncased(enemy) && IceWall.Holds(enemy));
+        Assert.True(IceEncasement.IsEncased(enemy) && IceWall.Holds(enemy) && !Burning.IsBurning(enemy));
         Assert.True(enemy.Frozen && enemy.StateStunned.stunned);
 
         StandInEngine.Run(Settings.FrostStaffWallSeconds.Value);   // the wall has broken

@@ -148,9 +148,9 @@ public class GunsJobTests
             StandInEngine.Run(3.5f);
             Assert.NotNull(FriendDummy.Instance);
 
-            // Back in front of the player, then loaded.
+            // Back in front of the player, where it lands, then loaded.
             Input.Press(Settings.FriendDebugRespawnKey.Value.MainKey);
-            StandInEngine.Step();
+            StandInEngine.Run(2f);
             AimAndUse(FriendDummy.Instance.transform.position);
             StandInEngine.Run(0.3f);
             Assert.Equal(OrbCannon.State.Loaded, cannon.CurrentState);

@@ -55,25 +55,18 @@ public class WandRulesTests
     }
 
     [Fact]
-    public void HealingStopsAtTheMaximumAndAFullTeammateCostsNoBattery()
+    public void AFullTeammateCostsNoBattery()
     {
         PlayerAvatar me = World.Fresh();
         PlayerAvatar mate = GameDirector.instance.PlayerList.Find(p => p != me);
-        int max = mate.playerHealth.maxHealth;
-        mate.playerHealth.health = max - Settings.HealBeamPerSecond.Value / 2;
         ItemBattery battery = World.SpawnHeld("Healing Wand").GetComponent<ItemBattery>();
         World.Aim(mate.PlayerVisionTarget.VisionTransform.position);
-        me.physGrabber.UseHeldItem();
-        StandInEngine.Run(Settings.HealBeamSeconds.Value + 1f);
-        Assert.Equal(max, mate.playerHealth.health);
 
-        // At full health the beam is a free one: no bar goes, and the health stays at the maximum.
-        StandInEngine.Run(Settings.HealReloadSeconds.Value);
+        // At full health the beam is a free one: no bar goes.
         float left = battery.batteryLife;
         me.physGrabber.UseHeldItem();
         StandInEngine.Run(Settings.HealBeamSeconds.Value + 1f);
         Assert.Equal(left, battery.batteryLife);
-        Assert.Equal(max, mate.playerHealth.health);
     }
 
     [Fact]

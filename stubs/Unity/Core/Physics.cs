@@ -1,4 +1,5 @@
-// Stand-in for Unity's Physics queries over the enabled colliders on active objects (no collision response).
+// Stand-in for Unity's Physics queries over the enabled colliders on active objects (no collision response beyond
+// Rigidbody's landing).
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +37,7 @@ public static class Physics
 
     // ---- collision pairs ----
 
-    /// <summary>Remembers that the two colliders should not collide (nothing collides here; GetIgnoreCollision reads it).</summary>
+    /// <summary>Remembers that the two colliders should not collide (a falling body does not land on the other).</summary>
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
     {
         if (collider1 is null || collider2 is null) return;
@@ -44,6 +45,8 @@ public static class Physics
         if (ignore) ignored.Add(key);
         else ignored.Remove(key);
     }
+
+    internal static bool Ignores(Collider a, Collider b) => ignored.Contains(Key(a, b));
 
     private static (Collider, Collider) Key(Collider a, Collider b) =>
         a.GetInstanceID() <= b.GetInstanceID() ? (a, b) : (b, a);
@@ -197,7 +200,7 @@ public static class Physics
 
     // ---- the simulation ----
 
-    /// <summary>One fixed step: every non-kinematic Rigidbody on an active object moves with its velocity and gravity.</summary>
+    /// <summary>One fixed step: every non-kinematic Rigidbody on an active object moves with its velocity and gravity, and lands.</summary>
     internal static void Simulate(float dt)
     {
         foreach (GameObject go in GameObject.All.ToArray())

@@ -1,5 +1,7 @@
-// Stand-in for Unity's Rigidbody: a body that moves with its velocity and gravity each fixed step (it never collides).
+// Stand-in for Unity's Rigidbody: a body that moves with its velocity and gravity each fixed step, and lands on what
+// is under it (it collides with nothing else).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine;
 
@@ -19,6 +21,11 @@ public sealed class Rigidbody : Component
 {
     private Vector3? pendingPosition;
     private Quaternion? pendingRotation;
+
+    // How far above the body's bottom before the step the landing check starts, so a body resting on a surface
+    // finds it; and how fast a body resting on a surface loses its sideways speed (per second).
+    private const float LandingSkin = 0.05f;
+    private const float SurfaceFriction = 4f;
 
     public float mass { get; set; } = 1f;
     public float linearDamping { get; set; }
@@ -61,6 +68,8 @@ public sealed class Rigidbody : Component
         if (pendingPosition.HasValue) { transform.position = pendingPosition.Value; pendingPosition = null; }
         if (pendingRotation.HasValue) { transform.rotation = pendingRotation.Value; pendingRotation = null; }
         if (isKinematic) return;
+        List<Collider> solids = Solids();
+        float before = Bottom(solids).y;
 
         Vector3 v = linearVelocity;
         if (useGravity) v += Physics.gravity * dt;
@@ -72,5 +81,47 @@ public sealed class Rigidbody : Component
         angularVelocity = w;
         float speed = w.magnitude;
         if (speed > 1E-6f) transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, w / speed) * transform.rotation;
+        Land(solids, before, dt);
+    }
+
+    // The stand-in has no collision response, so a body that went down this step is stopped on the first static
+    // collider (one with no Rigidbody, as level geometry is) that its bottom passed, as if it had landed there.
+    // Pairs set apart with Physics.IgnoreCollision pass through each other.
+    private void Land(List<Collider> solids, float before, float dt)
+    {
+        if (solids.Count == 0 || linearVelocity.y > 0f) return;
+        Vector3 bottom = Bottom(solids);
+        var start = new Vector3(bottom.x, Math.Max(before, bottom.y) + LandingSkin, bottom.z);
+        float nearest = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(start, Vector3.down, start.y - bottom.y, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.attachedRigidbody == null && hit.distance < nearest && !solids.Exists(c => Physics.Ignores(c, hit.collider)))
+                nearest = hit.distance;
+        }
+        if (nearest == float.MaxValue) return;
+        transform.position += Vector3.up * (start.y - nearest - bottom.y);
+        float keep = Math.Max(0f, 1f - SurfaceFriction * dt);
+        linearVelocity = new Vector3(linearVelocity.x * keep, 0f, linearVelocity.z * keep);
+        angularVelocity = Vector3.zero;
+    }
+
+    // The body's own solid colliders.
+    private List<Collider> Solids()
+    {
+        var solids = new List<Collider>();
+        foreach (Collider c in m_GameObject.GetComponentsInChildren<Collider>())
+        {
+            if (c.enabled && !c.isTrigger && c.attachedRigidbody == this) solids.Add(c);
+        }
+        return solids;
+    }
+
+    // The middle of the underside of those colliders.
+    private static Vector3 Bottom(List<Collider> solids)
+    {
+        if (solids.Count == 0) return Vector3.zero;
+        Bounds all = solids[0].bounds;
+        foreach (Collider c in solids) all.Encapsulate(c.bounds);
+        return new Vector3(all.center.x, all.min.y, all.center.z);
     }
 }
