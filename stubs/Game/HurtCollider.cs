@@ -178,7 +178,7 @@ public class HurtCollider : MonoBehaviour
 
     // What a collider belongs to: a player, else an enemy (through its body first, as the game links them), else a
     // loose physics object.
-    internal static void Resolve(Collider found, out PlayerAvatar player, out Enemy enemy, out PhysGrabObject physObject)
+    private static void Resolve(Collider found, out PlayerAvatar player, out Enemy enemy, out PhysGrabObject physObject)
     {
         player = found.GetComponentInParent<PlayerAvatar>();
         enemy = null;

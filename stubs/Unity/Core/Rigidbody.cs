@@ -48,14 +48,9 @@ public sealed class Rigidbody : Component
         get
         {
             Vector3 sum = Vector3.zero;
-            int n = 0;
-            foreach (Collider c in m_GameObject.GetComponentsInChildren<Collider>(true))
-            {
-                if (!c.enabled || c.isTrigger || c.attachedRigidbody != this) continue;
-                sum += c.bounds.center;
-                n++;
-            }
-            return n > 0 ? sum / n : transform.position;
+            List<Collider> solids = Solids(true);
+            foreach (Collider c in solids) sum += c.bounds.center;
+            return solids.Count > 0 ? sum / solids.Count : transform.position;
         }
     }
 
@@ -106,10 +101,10 @@ public sealed class Rigidbody : Component
     }
 
     // The body's own solid colliders.
-    private List<Collider> Solids()
+    private List<Collider> Solids(bool includeInactive = false)
     {
         var solids = new List<Collider>();
-        foreach (Collider c in m_GameObject.GetComponentsInChildren<Collider>())
+        foreach (Collider c in m_GameObject.GetComponentsInChildren<Collider>(includeInactive))
         {
             if (c.enabled && !c.isTrigger && c.attachedRigidbody == this) solids.Add(c);
         }
