@@ -287,14 +287,12 @@ internal class FrostEffect : MonoBehaviour
         }
 
         glow.intensity = (1.4f + 0.2f * Mathf.Sin(age * 5f)) * alive;
-        if (age > duration)
-        {
-            // Stop emitting once the ice melts; what is in the air fades out.
-            var flakeEmission = flakes.emission;
-            flakeEmission.enabled = false;
-            var mistEmission = mist.emission;
-            mistEmission.enabled = false;
-        }
+        // Emitting only until the ice melts, so a freeze renewed while melting starts it again; what
+        // is in the air fades out.
+        var flakeEmission = flakes.emission;
+        flakeEmission.enabled = age <= duration;
+        var mistEmission = mist.emission;
+        mistEmission.enabled = age <= duration;
     }
 
     private void OnDestroy()

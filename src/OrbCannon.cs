@@ -473,7 +473,7 @@ public class OrbCannon : MonoBehaviour
                 dir.Normalize();
                 OrbFx.Shockwave(origin, dir, Settings.OrbConeRange.Value,
                     Settings.OrbConeAngle.Value, Settings.OrbConeSpeed.Value);
-                Play(boomSound != null ? boomSound : shotSound, origin, 2f);
+                if (boomSound == null) Play(shotSound, origin, 2f);
                 Play(boomSound, origin, 2f);
                 if (authority) StartCoroutine(HostShockwave(origin, dir, shooter));
                 break;

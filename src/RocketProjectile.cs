@@ -142,5 +142,15 @@ namespace TaldaRo
             RocketExplosion.Spawn(position);
             Object.Destroy(gameObject);
         }
+
+        private void OnDestroy()
+        {
+            // Each rocket builds its own trail material, so it goes with the rocket.
+            TrailRenderer trail = GetComponentInChildren<TrailRenderer>();
+            if (trail != null && trail.sharedMaterial != null)
+            {
+                Object.Destroy(trail.sharedMaterial);
+            }
+        }
     }
 }

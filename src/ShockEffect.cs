@@ -202,8 +202,8 @@ internal class ShockEffect : MonoBehaviour
             return;
         }
 
-        // The enemy died or left the level: stop following it and wind down.
-        if(!ended && enemy != null && LightningTargets.Gone(enemy))
+        // The enemy died, left the level or was destroyed: stop following it and wind down.
+        if(!ended && enemy is not null && LightningTargets.Gone(enemy))
             EndNow();
 
         // Every arc and the light are built around the centre, so they all translate with it.
@@ -288,11 +288,11 @@ internal class ShockEffect : MonoBehaviour
         ended = true;
         enemy = null;
 
-        if(follow != null)
+        if(follow is not null)
         {
             // The last live centre is captured before follow is cleared, so the effect stays where
-            // the enemy was.
-            point = Centre;
+            // the enemy was; a destroyed transform leaves the centre it was last moved to.
+            point = follow != null ? Centre : transform.position;
             follow = null;
         }
 

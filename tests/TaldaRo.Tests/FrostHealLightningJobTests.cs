@@ -127,6 +127,27 @@ public class FrostHealLightningJobTests
     }
 
     [Fact]
+    public void LightningShockStaysWhereItsEnemyWasAndEndsWhenTheEnemyIsDestroyed()
+    {
+        PlayerAvatar me = World.Fresh();
+        OnlyEnemyOneAhead();
+        Enemy enemy = EnemyAt(1);
+        World.SpawnHeld("Lightning Wand");
+        World.Aim(enemy.CenterTransform.position);
+        me.physGrabber.UseHeldItem();
+        StandInEngine.Run(Settings.LightningChargeSeconds.Value + 0.5f);
+        ShockEffect shock = Array.Find(UnityEngine.Object.FindObjectsByType<ShockEffect>(FindObjectsSortMode.None),
+            s => Vector3.Distance(s.transform.position, enemy.CenterTransform.position) < 1f);
+        Vector3 at = shock.transform.position;
+
+        UnityEngine.Object.Destroy(enemy.gameObject);
+        StandInEngine.Run(0.1f);
+        Assert.True(Vector3.Distance(at, shock.transform.position) < 0.01f);
+        StandInEngine.Run(0.3f);
+        Assert.True(shock == null);
+    }
+
+    [Fact]
     public void LightningStaffStrikesHurtAtOnce()
     {
         PlayerAvatar me = World.Fresh();
