@@ -1,4 +1,4 @@
-// StaffArming (Plugin.2.cs): a staff arms after its holder looks up past its angle for the charge-up time, and its
+// StaffArming: a staff arms after its holder looks up past its angle for the charge-up time, and its
 // marker then shows only on a floor, or on a wall for the Ember Staff, never on a ceiling.
 using UnityEngine;
 using Xunit;
