@@ -7,15 +7,9 @@ namespace TaldaRo
     // A screen-space overlay canvas above the HUD, so the flames cover the whole view.
     internal class BurnScreen : MonoBehaviour
     {
-        /// <summary>
-        /// FadeIn and FadeOut also shape the ring texture and the flicker below, so changing them
-        /// changes the look as well as the timing.
-        /// </summary>
         private const float FadeIn = 0.25f;   // seconds to close in over the screen
         private const float FadeOut = 0.6f;   // seconds to burn out
-        /// <summary>
-        /// Length of a hit's flare. It is also a flicker weight in Update.
-        /// </summary>
+        /// <summary>Length of a hit's flare.</summary>
         private const float FlashSeconds = 0.35f;
         private static BurnScreen instance;
         private static Texture2D texture;
@@ -106,10 +100,10 @@ namespace TaldaRo
                     float ragged = Mathf.PerlinNoise(angle * 2.2f + 10f, radius * 3f) * 0.7f
                                  + Mathf.PerlinNoise(angle * 6f + 3f, radius * 7f) * 0.5f;
                     // With PerlinNoise near 0..1, ragged spans about 0..1.2, so the inner edge of
-                    // the ring falls between radius 0.5 and 0.8. Changing FadeIn moves that edge.
-                    float alpha = Mathf.Clamp01(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.5f + FadeIn * ragged, 1f, radius)) * 1.25f);
-                    // Yellow up to radius FadeOut (0.6), shading to full red at radius 1.
-                    Color colour = Color.Lerp(yellow, red, Mathf.Clamp01((radius - FadeOut) / 0.4f));
+                    // the ring falls between radius 0.5 and 0.8.
+                    float alpha = Mathf.Clamp01(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.5f + 0.25f * ragged, 1f, radius)) * 1.25f);
+                    // Yellow up to radius 0.6, shading to full red at radius 1.
+                    Color colour = Color.Lerp(yellow, red, Mathf.Clamp01((radius - 0.6f) / 0.4f));
 
                     pixels[y * size + x] = new Color32((byte)(colour.r * 255), (byte)(colour.g * 255), (byte)(colour.b * 255), (byte)(alpha * 255));
                 }
@@ -144,8 +138,8 @@ namespace TaldaRo
             float flare = Mathf.Clamp01(1f - (t - flashAt) / FlashSeconds);
             // A rests at 0.55–0.80 and rises to 1.15 at a fresh hit. B rests at 0.35–0.60 and
             // rises to 0.90. The alpha is clamped to 1 after scaling by level.
-            float flickerA = 0.55f + FadeIn * Mathf.PerlinNoise(t * 5f, 0.3f) + FlashSeconds * flare;
-            float flickerB = FlashSeconds + FadeIn * Mathf.PerlinNoise(t * 7f, 5.1f) + 0.3f * flare;
+            float flickerA = 0.55f + 0.25f * Mathf.PerlinNoise(t * 5f, 0.3f) + 0.35f * flare;
+            float flickerB = 0.35f + 0.25f * Mathf.PerlinNoise(t * 7f, 5.1f) + 0.3f * flare;
             flamesA.color = new Color(1f, 1f, 1f, Mathf.Clamp01(flickerA * level));
             flamesB.color = new Color(1f, 0.85f, 0.7f, Mathf.Clamp01(flickerB * level));
             // The scale wavers around 1, between about 0.97 and 1.02. A hit shrinks it by up to 2%

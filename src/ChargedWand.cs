@@ -356,21 +356,21 @@ namespace TaldaRo
             // 0.01 are skipped.
             if (Mathf.Abs(glow - tipGlow) < 0.01f) return;
             tipGlow = glow;
-            float z = glow > 0f ? glow : 0f;
+            float lit = glow > 0f ? glow : 0f;
             // At glow 0 this gives the Awake values (0.6, 0.35). At 1.6 while charging it gives
             // intensity 1.88 and range 0.67.
-            tipLight.intensity = 0.6f + 0.8f * z;
-            tipLight.range = 0.35f + 0.2f * z;
+            tipLight.intensity = 0.6f + 0.8f * lit;
+            tipLight.range = 0.35f + 0.2f * lit;
             if (tipHalo != null)
             {
-                float alpha = glow > 0f ? Mathf.Clamp01(0.5f + 0.15f * z) : 0.3f;
-                tipHalo.SetSize(glow > 0f ? 0.05f + 0.015f * z : 0.035f);
+                float alpha = glow > 0f ? Mathf.Clamp01(0.5f + 0.15f * lit) : 0.3f;
+                tipHalo.SetSize(glow > 0f ? 0.05f + 0.015f * lit : 0.035f);
                 tipHalo.SetColor(new Color(TipColor.r, TipColor.g, TipColor.b, alpha));
             }
             if (tipMaterial == null) return;
             // When dark, the crystal sits halfway between the dark and bright colours rather than
             // going black.
-            Color c = glow > 0f ? Color.Lerp(TipColor, Color.white, Mathf.Clamp01(0.15f + 0.15f * z)) : Color.Lerp(TipDarkColor, TipColor, 0.5f);
+            Color c = glow > 0f ? Color.Lerp(TipColor, Color.white, Mathf.Clamp01(0.15f + 0.15f * lit)) : Color.Lerp(TipDarkColor, TipColor, 0.5f);
             c.a = 1f;
             // Both names are set, so the tint works on shaders using _Color and on those using
             // _BaseColor.

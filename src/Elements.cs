@@ -56,9 +56,9 @@ namespace TaldaRo
                         stale.Add(entry.Key);
                     }
                 }
-                foreach (Object key0 in stale)
+                foreach (Object staleKey in stale)
                 {
-                    last.Remove(key0);
+                    last.Remove(staleKey);
                 }
             }
             last[key] = new Mark { Kind = kind, Time = Time.time };
@@ -160,7 +160,7 @@ namespace TaldaRo
             }
             // Read before putting out the flames, because Extinguish may change what the enemy
             // carries.
-            bool ice = IsChilled(e);
+            bool wasChilled = IsChilled(e);
             // Marks the enemy when flames went out or when it was not already chilled, so re-icing
             // a frozen enemy does not extend the grace.
             if (Burning.Extinguish(e))
@@ -172,7 +172,7 @@ namespace TaldaRo
                 }
                 Remember(e, Kind.Ice);
             }
-            else if (!ice)
+            else if (!wasChilled)
             {
                 Remember(e, Kind.Ice);
             }
@@ -209,7 +209,7 @@ namespace TaldaRo
                 IceOn(player, player.transform.position + Vector3.up);
             }
             // A dummy with several colliders is iced only once.
-            System.Collections.Generic.HashSet<Object> beared =
+            System.Collections.Generic.HashSet<Object> iced =
                 new System.Collections.Generic.HashSet<Object>();
             foreach (Collider c in Physics.OverlapSphere(point, 0.4f, -1, QueryTriggerInteraction.Ignore))
             {
@@ -219,7 +219,7 @@ namespace TaldaRo
                     continue;
                 }
                 Transform dummy = Burning.DummyRoot(c);
-                if (dummy != null && beared.Add(dummy))
+                if (dummy != null && iced.Add(dummy))
                 {
                     IceOn(dummy, c.bounds.center);
                 }
@@ -254,7 +254,7 @@ namespace TaldaRo
                 }
             }
 
-            System.Collections.Generic.HashSet<Object> beared =
+            System.Collections.Generic.HashSet<Object> iced =
                 new System.Collections.Generic.HashSet<Object>();
             foreach (Collider c in Physics.OverlapBox(centre, half, rotation, -1, QueryTriggerInteraction.Ignore))
             {
@@ -263,7 +263,7 @@ namespace TaldaRo
                     continue;
                 }
                 Transform dummy = Burning.DummyRoot(c);
-                if (dummy != null && beared.Add(dummy))
+                if (dummy != null && iced.Add(dummy))
                 {
                     IceOn(dummy, c.bounds.center, true);
                 }

@@ -63,11 +63,11 @@ public class EmberStaff : ChargedWand
     protected override void Awake()
     {
         base.Awake();
-        whoosh = MakeSound(WandBuilder.WhooshClip, GrowSize);
+        whoosh = MakeSound(WandBuilder.WhooshClip, 0.6f);
         infernoCast = MakeSound("inferno_cast.pcm", 0.9f);
         infernoBurn = MakeSound("inferno_burn.pcm", 0.75f);
-        fireSound = MakeSound("inferno_burn.pcm", InfernoChargeSeconds);
-        armSound = MakeSound("staff_arm_fire.pcm", ArmFlashDelay);
+        fireSound = MakeSound("inferno_burn.pcm", 0.4f);
+        armSound = MakeSound("staff_arm_fire.pcm", 0.8f);
         arming = new StaffArming(() => InfernoRing.Create(Settings.StaffRingRadius.Value),
             true);
     }

@@ -41,7 +41,7 @@ public class EmberWand : ChargedWand
         // Progress 0.5 gives a size of 0.52.
         growing.Size = Mathf.Lerp(0.04f, 1f, progress);
         growing.transform.SetPositionAndRotation(
-            Tip.position + Tip.forward * 0.1f * growing.Size * 0.9f, Tip.rotation);
+            Tip.position + Tip.forward * FireballFx.FullRadius * growing.Size * 0.9f, Tip.rotation);
     }
 
     protected override void ChargeEnd()

@@ -70,10 +70,10 @@ namespace TaldaRo
             if (seconds <= 0f) return null;
 
             int mask = LayerMask.GetMask("Default", "StaticGrabObject", "PhysGrabObjectHinge");
-            Vector3 up = burst + Vector3.up * 0.2f;
+            Vector3 rayStart = burst + Vector3.up * 0.2f;
             // The ray starts 0.2 m above the burst and reaches 3.2 m, so it finds floor up to 3 m
             // below. With no floor there, no fire is laid.
-            if (!Physics.Raycast(up, Vector3.down, out RaycastHit hit, 3.2f, mask, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(rayStart, Vector3.down, out RaycastHit hit, 3.2f, mask, QueryTriggerInteraction.Ignore))
                 return null;
 
             var go = new GameObject("HWP Fire Area");
@@ -143,9 +143,9 @@ namespace TaldaRo
             r.receiveShadows = false;
             flames.Play();
 
-            embers = Inferno.Embers(transform, radius, FadeSeconds, 2f, 0.015f, 0.035f);
-            var embersE = embers.emission;
-            embersE.rateOverTime = new ParticleSystem.MinMaxCurve(25f * scale);
+            embers = Inferno.Embers(transform, radius, 0.8f, 2f, 0.015f, 0.035f);
+            var emberEmission = embers.emission;
+            emberEmission.rateOverTime = new ParticleSystem.MinMaxCurve(25f * scale);
 
             // Two lights, kept cheap: one at floor level, one higher up, both flickering.
             lights = new Light[2];
@@ -185,10 +185,10 @@ namespace TaldaRo
             // fades.
             if (age > duration)
             {
-                ParticleSystem.EmissionModule e = flames.emission;
-                e.enabled = false;
-                ParticleSystem.EmissionModule m = embers.emission;
-                m.enabled = false;
+                ParticleSystem.EmissionModule flameEmission = flames.emission;
+                flameEmission.enabled = false;
+                ParticleSystem.EmissionModule emberEmission = embers.emission;
+                emberEmission.enabled = false;
             }
             else if (age >= nextCheck)
             {
@@ -233,17 +233,17 @@ namespace TaldaRo
 
             // Only what is actually within reach of the floor point, sideways as well as
             // up: OverlapCapsule is a column.
-            var in_ = new List<Collider>();
+            var inReach = new List<Collider>();
             foreach (Collider c in hits)
             {
                 if (c == null) continue;
                 Vector3 closest = c.ClosestPoint(floor + Vector3.up * 0.5f);
                 Vector3 d = closest - floor;
                 if (new Vector2(d.x, d.z).magnitude > radius) continue;
-                in_.Add(c);
+                inReach.Add(c);
             }
 
-            Burning.IgniteColliders(in_.ToArray());
+            Burning.IgniteColliders(inReach.ToArray());
             // Players are found by position, not by the collider hits.
             foreach (PlayerAvatar p in Burning.PlayersIn(floor, radius, Height)) Burning.Ignite(p);
         }

@@ -62,11 +62,11 @@ namespace TaldaRo
             var move = transform.forward * Speed * delta;
             if (authority)
             {
-                var staff = wand != null ? wand.PhysGrabObject : null;
-                var worldHit = ProjectileHits.World(start, move, HitRadius, staff, out var worldHit_);
+                var wandGrab = wand != null ? wand.PhysGrabObject : null;
+                var hitWorld = ProjectileHits.World(start, move, HitRadius, wandGrab, out var worldHit);
                 // Players are only checked up to the world hit distance, so a wall in between
                 // blocks a player hit.
-                var limit = worldHit ? Vector3.Distance(start, worldHit_.point) : float.MaxValue;
+                var limit = hitWorld ? Vector3.Distance(start, worldHit.point) : float.MaxValue;
                 if (ProjectileHits.Player(start, move, HitRadius, limit, caster, out var victim, out var point))
                 {
                     ProjectileHits.HurtPlayer(victim, DirectDamage, point);
@@ -75,10 +75,10 @@ namespace TaldaRo
                     Burst(point - move.normalized * 0.1f);
                     return;
                 }
-                if (worldHit)
+                if (hitWorld)
                 {
-                    ProjectileHits.HurtEnemy(worldHit_.collider, DirectDamage, move.normalized);
-                    Burst(worldHit_.point + worldHit_.normal * 0.1f);
+                    ProjectileHits.HurtEnemy(worldHit.collider, DirectDamage, move.normalized);
+                    Burst(worldHit.point + worldHit.normal * 0.1f);
                     return;
                 }
                 if (age >= Lifetime)
