@@ -102,12 +102,12 @@ public class EvolutionCrystal : MonoBehaviour
         }
 
         // The first mesh material is kept as a fallback template; the grenade's own look is hidden.
-        Material flesh = null;
+        Material grenadeMaterial = null;
         foreach (var rend in go.GetComponentsInChildren<Renderer>(true))
         {
-            if (flesh == null && rend is MeshRenderer && rend.sharedMaterial != null)
+            if (grenadeMaterial == null && rend is MeshRenderer && rend.sharedMaterial != null)
             {
-                flesh = rend.sharedMaterial;
+                grenadeMaterial = rend.sharedMaterial;
             }
 
             // Every renderer is switched off, including inactive ones, so that only the crystal
@@ -135,21 +135,21 @@ public class EvolutionCrystal : MonoBehaviour
         visual.transform.localScale = Vector3.one * scale;
 
         // The wands' material template when there is one, otherwise the grenade's own material.
-        Material template2 = WandBuilder.MaterialTemplate != null ? WandBuilder.MaterialTemplate : flesh;
+        Material materialTemplate = WandBuilder.MaterialTemplate != null ? WandBuilder.MaterialTemplate : grenadeMaterial;
         // The mesh is shifted by minus its own bounds centre so that its middle lands on the
         // colliders' centre rather than on the model's pivot.
-        var crystalGo = MeshLibrary.Attach(crystal, visual.transform, "Crystal", template2, -crystal.Mesh.bounds.center);
+        var crystalGo = MeshLibrary.Attach(crystal, visual.transform, "Crystal", materialTemplate, -crystal.Mesh.bounds.center);
 
-        var crystalMat = MeshLibrary.MaterialFor(template2, "EC Crystal", White, 0.9f, 0.1f);
+        var crystalMat = MeshLibrary.MaterialFor(materialTemplate, "EC Crystal", White, 0.9f, 0.1f);
         Plugin.Log.LogInfo($"Evolution Crystal: material from " +
-                           $"'{(template2 != null ? template2.name : "none")}' " +
-                           $"({(template2 != null && template2.shader != null ? template2.shader.name : "-")}).");
+                           $"'{(materialTemplate != null ? materialTemplate.name : "none")}' " +
+                           $"({(materialTemplate != null && materialTemplate.shader != null ? materialTemplate.shader.name : "-")}).");
 
-        var cr = crystalGo.GetComponent<MeshRenderer>();
-        var cm = new Material[cr.sharedMaterials.Length];
+        var crystalRenderer = crystalGo.GetComponent<MeshRenderer>();
+        var materials = new Material[crystalRenderer.sharedMaterials.Length];
         // Every material slot gets the crystal material, so no submesh keeps the template's look.
-        for (var i = 0; i < cm.Length; i++) cm[i] = crystalMat;
-        cr.sharedMaterials = cm;
+        for (var i = 0; i < materials.Length; i++) materials[i] = crystalMat;
+        crystalRenderer.sharedMaterials = materials;
 
         Plugin.Log.LogInfo($"Evolution Crystal: {colliderCount} grenade collider(s), size {colliderBounds.size}; " +
                            $"crystal {meshSize} x {scale:0.00}.");
@@ -418,12 +418,12 @@ public class EvolutionCrystal : MonoBehaviour
     {
         var avatar = PlayerAvatar.instance;
 
-        Transform point = null;
+        Transform eye = null;
         try
         {
             if (avatar != null && avatar.localCamera != null)
             {
-                point = avatar.localCamera.GetOverrideTransform();
+                eye = avatar.localCamera.GetOverrideTransform();
             }
         }
         catch
@@ -431,12 +431,12 @@ public class EvolutionCrystal : MonoBehaviour
             // Native side gone; the other camera is tried.
         }
 
-        if (point == null && Camera.main != null)
+        if (eye == null && Camera.main != null)
         {
-            point = Camera.main.transform;
+            eye = Camera.main.transform;
         }
 
-        if (point == null)
+        if (eye == null)
         {
             return null;
         }
@@ -454,13 +454,13 @@ public class EvolutionCrystal : MonoBehaviour
             }
 
             var at = Centre(w.gameObject);
-            var dist = Vector3.Distance(point.position, at);
+            var dist = Vector3.Distance(eye.position, at);
             if (dist > range)
             {
                 continue;
             }
 
-            var angle = Vector3.Angle(point.forward, at - point.position);
+            var angle = Vector3.Angle(eye.forward, at - eye.position);
             if (angle < bestAngle)
             {
                 bestAngle = angle;

@@ -109,15 +109,15 @@ namespace TaldaRo
 
             beamHead = SoftGlow.Create(transform, Vector3.zero, "Beam Head");
             beamHead.SetSize(0.35f);
-            beamHead.SetColor(new Color(1f, 1f, 1f, FadeSeconds));
+            beamHead.SetColor(new Color(1f, 1f, 1f, 0.9f));
 
-            var body = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            var orbObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             // The orb is only visual; without removing its collider it would push the wand and
             // players about.
-            DestroyImmediate(body.GetComponent<Collider>());
-            body.name = "Orb";
-            body.transform.SetParent(transform, false);
-            orb = body.GetComponent<MeshRenderer>();
+            DestroyImmediate(orbObject.GetComponent<Collider>());
+            orbObject.name = "Orb";
+            orbObject.transform.SetParent(transform, false);
+            orb = orbObject.GetComponent<MeshRenderer>();
             var shader = Shader.Find("Sprites/Default");
             if (shader != null)
             {
@@ -182,7 +182,7 @@ namespace TaldaRo
             main.startSpeed = new ParticleSystem.MinMaxCurve(speedMin, speedMax);
             main.startSize = new ParticleSystem.MinMaxCurve(sizeMin, sizeMax);
             main.startColor = new ParticleSystem.MinMaxGradient(
-                Color.white, new Color(0.8f, FadeSeconds, 1f, 1f));
+                Color.white, new Color(0.8f, 0.9f, 1f, 1f));
             main.gravityModifier = gravity;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.maxParticles = 300;
@@ -235,7 +235,7 @@ namespace TaldaRo
                 : Mathf.Clamp01(1f - (t - BeamSeconds) / 0.35f);
             var beaming = beamBrightness > 0f;
             beamCore.enabled = beamGlow.enabled = beaming;
-            beamHead.gameObject.SetActive(t < HoldSeconds);
+            beamHead.gameObject.SetActive(t < 0.55f);
             if (beaming)
             {
                 var reach = Mathf.Clamp01(t / BeamSeconds);
@@ -279,8 +279,7 @@ namespace TaldaRo
                     gathered.rateOverTime = 70f;
                 }
 
-                var size = 0.92f;
-                var light = 3f;
+                var orbAlpha = 0.92f;
                 var rise01 = Mathf.SmoothStep(
                     0f, 1f, Mathf.Clamp01(risen / 0.5f));
                 // Growth to staff size runs over the 0.35 s just before SwapAt, so the orb is at
@@ -293,7 +292,7 @@ namespace TaldaRo
                 var bobbing = 0.04f * Mathf.Sin(t * 14f);
 
                 var diameter = Mathf.Lerp(WandOrb * rise01, StaffOrb, grow01) * (1f + bobbing);
-                light = Mathf.Lerp(3f * rise01, 10f, grow01);
+                var light = Mathf.Lerp(3f * rise01, 10f, grow01);
                 if (dissolve01 > 0f)
                 {
                     if (!burst)
@@ -305,7 +304,7 @@ namespace TaldaRo
                         outward.Emit(90);
                     }
                     diameter = Mathf.Lerp(StaffOrb, 0.4f, dissolve01);
-                    size *= 1f - dissolve01;
+                    orbAlpha *= 1f - dissolve01;
                     light *= 1f - dissolve01;
                 }
 
@@ -318,12 +317,12 @@ namespace TaldaRo
                 var position = centre;
                 transform.position = position;
                 inward.transform.position = position;
-                orb.enabled = diameter > 0.01f && size > 0.01f;
+                orb.enabled = diameter > 0.01f && orbAlpha > 0.01f;
                 orb.transform.position = position;
                 orb.transform.localScale = Vector3.one * diameter;
                 if (orbMaterial != null)
                 {
-                    orbMaterial.color = new Color(1f, 1f, 1f, size);
+                    orbMaterial.color = new Color(1f, 1f, 1f, orbAlpha);
                 }
                 halo.transform.position = position;
                 halo.SetSize(diameter * 2.6f);
@@ -463,7 +462,7 @@ namespace TaldaRo
             var rotation = Quaternion.LookRotation(Vector3.up, flat.normalized);
             // Moves the spawn point back along the staff so that its middle, not its pivot, lands
             // at the orb centre.
-            var middle = position - rotation * new Vector3(0f, 0f, StaffMiddle);
+            var spawnPoint = position - rotation * new Vector3(0f, 0f, StaffMiddle);
 
             var grab = wand.GetComponent<PhysGrabObject>();
             if (grab != null)
@@ -482,8 +481,8 @@ namespace TaldaRo
                 // client leaves.
                 staff = SemiFunc.IsMultiplayer()
                     ? PhotonNetwork.InstantiateRoomObject(
-                        staffItem.prefab.ResourcePath, middle, rotation, 0)
-                    : UnityEngine.Object.Instantiate(staffItem.prefab.Prefab, middle, rotation);
+                        staffItem.prefab.ResourcePath, spawnPoint, rotation, 0)
+                    : UnityEngine.Object.Instantiate(staffItem.prefab.Prefab, spawnPoint, rotation);
             }
             catch (Exception exception)
             {

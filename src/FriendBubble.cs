@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PhotonView = Photon.Pun.PhotonView;
 using UnityEngine;
 
 namespace TaldaRo;

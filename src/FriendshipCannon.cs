@@ -188,12 +188,12 @@ public class FriendshipCannon : MonoBehaviour
         float along = Vector3.Dot(to, dir);
         // Bodies behind the aim origin are rejected.
         if (along <= 0f) return float.MaxValue;
-        float aim = (to - dir * along).magnitude;   // body centre's offset from the aim ray
+        float offset = (to - dir * along).magnitude;   // body centre's offset from the aim ray
         // Only bodies within 0.6 m of the aim ray qualify.
-        if (aim > 0.6f) return float.MaxValue;
+        if (offset > 0.6f) return float.MaxValue;
         // Lateral offset dominates: at 5 m along with a 0.3 m offset the score is 0.3 / 0.45 +
         // 0.05 ≈ 0.72. Each 0.1 m of offset (≈ 0.22) outweighs 22 m of distance.
-        return aim / BodyRadius + along * 0.01f;
+        return offset / BodyRadius + along * 0.01f;
     }
 
     /// <summary>Release: the loaded rider is placed just in front of the muzzle with the given velocity.</summary>
@@ -301,14 +301,14 @@ public class FriendshipCannon : MonoBehaviour
         Vector3 hitPoint = c;
         bool contact = false;
         // Players first, along the step since the last tick
-        PlayerAvatar playerHit; Vector3 pp;
+        PlayerAvatar playerHit; Vector3 playerHitPoint;
         if (step.sqrMagnitude > 1e-6f
             && ProjectileHits.Player(f.Last, step, radius, step.magnitude + radius,
-                age < 0.25f ? f.Holder : null, out playerHit, out pp))
+                age < 0.25f ? f.Holder : null, out playerHit, out playerHitPoint))
         {
             // A hit on the rider itself is not contact. The collider casts below still get a
             // chance.
-            if (playerHit != f.Player) { contact = true; hitPlayer = playerHit; hitPoint = pp; }
+            if (playerHit != f.Player) { contact = true; hitPlayer = playerHit; hitPoint = playerHitPoint; }
         }
         if (!contact)
         {
@@ -457,14 +457,14 @@ public class FriendshipCannon : MonoBehaviour
         // two riders.
         ApplyUnload();
         if (id == -1) return;
-        Transform m;
-        IEnumerable<Renderer> rs;
+        Transform colliderRoot;
+        IEnumerable<Renderer> renderers;
         if (id == DummyId)
         {
             dummy = FriendDummy.Instance;
             if (dummy == null) return;
-            m = dummy.transform;
-            rs = dummy.GetComponentsInChildren<Renderer>(true);
+            colliderRoot = dummy.transform;
+            renderers = dummy.GetComponentsInChildren<Renderer>(true);
         }
         else
         {
@@ -472,16 +472,16 @@ public class FriendshipCannon : MonoBehaviour
             if (p == null) return;
             loaded = p;
             tumble = TumbleOf(p);
-            m = tumble != null ? tumble.transform : null;
-            rs = p.playerAvatarVisuals != null
+            colliderRoot = tumble != null ? tumble.transform : null;
+            renderers = p.playerAvatarVisuals != null
                 ? p.playerAvatarVisuals.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
         }
         loadedAt = Time.time;
         nextKeepTumbling = 0f;
-        foreach (Renderer r in rs)
+        foreach (Renderer r in renderers)
             if (r != null && r.enabled) { r.enabled = false; hiddenRenderers.Add(r); }
-        if (m != null)
-            foreach (Collider c in m.GetComponentsInChildren<Collider>(true))
+        if (colliderRoot != null)
+            foreach (Collider c in colliderRoot.GetComponentsInChildren<Collider>(true))
                 if (c != null && c.enabled) { c.enabled = false; offColliders.Add(c); }
         // Local rider: the tunnel view
         if (loaded != null && loaded == PlayerAvatar.instance) FriendshipView.Show();
@@ -550,9 +550,9 @@ public class FriendshipCannon : MonoBehaviour
     /// </summary>
     static void ShowJam(Vector3 at)
     {
-        float jr = Settings.FriendJamRadius.Value;
+        float jamRadius = Settings.FriendJamRadius.Value;
         RocketExplosion.SpawnSmall(at,
-            Mathf.Clamp(jr * 1.2f, 0.3f, 2f), jr,
+            Mathf.Clamp(jamRadius * 1.2f, 0.3f, 2f), jamRadius,
             Settings.FriendJamDamage.Value, Settings.FriendJamKnockback.Value);
     }
 

@@ -1,4 +1,3 @@
-using PhotonView = Photon.Pun.PhotonView;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -66,14 +65,14 @@ internal static class FriendshipView
                 float r = uv.magnitude; // 0.5 at the middle of each edge
                 // Clear inside, fading to black past the radius, with a thin blue ring
                 // along the transition.
-                float inner = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.14f, 0.175f, r));
+                float darkness = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.14f, 0.175f, r));
                 // The ring peaks at r = 0.1575, the middle of the fade, and is zero beyond ±0.02
                 // of it.
                 float band = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.14f - 0.0175f) / 0.02f);
                 var edge = Color.Lerp(Color.black, ink, band * 0.6f);
                 // Taking the larger alpha keeps the ring at up to half opacity where it overlaps
                 // the clear centre.
-                tex.SetPixel(x, y, new Color(edge.r, edge.g, edge.b, Mathf.Max(inner, band * 0.5f)));
+                tex.SetPixel(x, y, new Color(edge.r, edge.g, edge.b, Mathf.Max(darkness, band * 0.5f)));
             }
         }
         tex.Apply();

@@ -172,10 +172,10 @@ internal class FrostEffect : MonoBehaviour
             shardSizes[i] = Mathf.Clamp(size * 0.45f, 0.2f, 0.6f) * Random.Range(0.6f, 1.1f);
             var shard = Icicle.CreateVisual("Frost Shard");
             // The shards' own lights go; the single glow below lights the ice.
-            var sl = shard.GetComponent<Light>();
-            if (sl != null)
+            var shardLight = shard.GetComponent<Light>();
+            if (shardLight != null)
             {
-                Destroy(sl);
+                Destroy(shardLight);
             }
             shard.transform.SetParent(transform, true);
             // Starts invisible; LateUpdate grows it.
@@ -193,7 +193,7 @@ internal class FrostEffect : MonoBehaviour
 
         flakes = Particles("Frost Flakes", size, 0.01f, 0.035f, 0.6f, 1.4f, 0.05f, 0.4f,
             Mathf.Clamp(size * 50f, 10f, 50f), Pale, Ice, 1f);
-        mist = Particles("Cold Mist", size, 0.15f, MeltSeconds, 0.8f, 1.6f, 0.05f, 0.2f,
+        mist = Particles("Cold Mist", size, 0.15f, 0.35f, 0.8f, 1.6f, 0.05f, 0.2f,
             Mathf.Clamp(size * 12f, 4f, 14f), new Color(0.8f, 0.95f, 1f, 0.12f),
             new Color(0.6f, 0.9f, 1f, 0.06f), -0.05f);
         // Runs once now, so shards and light are placed before the first frame is drawn.
