@@ -53,7 +53,7 @@ public class FrostStaff : FrostWand
     protected override void Update()
     {
         base.Update();
-        bool charged = arming.Update(HeldByLocal, HolderPitch, HolderView, PhysGrabObject, Holder,
+        bool changed = arming.Update(HeldByLocal, HolderPitch, HolderView, PhysGrabObject, Holder,
             Settings.FrostStaffLookUpAngle.Value, Settings.FrostStaffWallRange.Value,
             Settings.FrostStaffChargeUpSeconds.Value);
         if (arming.ChargeStarted)
@@ -61,7 +61,7 @@ public class FrostStaff : FrostWand
             // Voice line as the look-up charge begins.
             Say(Settings.FrostStaffChargeUpLine.Value);
         }
-        if (!charged)
+        if (!changed)
         {
             return;
         }
@@ -211,14 +211,14 @@ internal class WallMarker : FloorMarker
         transform.SetPositionAndRotation(
             point + Vector3.up * 0.03f,
             Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, 0f));
-        float half = Settings.FrostStaffWallLength.Value * 0.5f;
-        float half2 = Settings.FrostStaffWallThickness.Value * 0.5f;
+        float halfLength = Settings.FrostStaffWallLength.Value * 0.5f;
+        float halfThickness = Settings.FrostStaffWallThickness.Value * 0.5f;
         float pulse = 1f + 0.02f * Mathf.Sin(age * 6f);
         // Length 4 and thickness 1 give an outer rectangle of half-size 2 × 0.5, breathing by ±2%.
-        Corners(outline, half * pulse, half2 * pulse);
+        Corners(outline, halfLength * pulse, halfThickness * pulse);
         // The inner rectangle is inset 0.08 on each side, with its half-thickness kept at least
         // 0.02 so thin walls still show it.
-        Corners(inner, half - 0.08f, Mathf.Max(0.02f, half2 - 0.08f));
+        Corners(inner, halfLength - 0.08f, Mathf.Max(0.02f, halfThickness - 0.08f));
     }
 
     private static void Corners(LineRenderer lr, float x, float y)

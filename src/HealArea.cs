@@ -10,7 +10,7 @@ namespace TaldaRo;
 /// </summary>
 internal class HealArea : MonoBehaviour
 {
-    // height of the cylinder (its radius is the heal grid radius setting)
+    // height of the cylinder (its radius is the HealAreaRadius setting)
     const float Height = 2.2f;
     const int Segments = 48;
     const int BeamCount = 6;
@@ -217,7 +217,7 @@ internal class HealArea : MonoBehaviour
         }
 
         // With a base of 2.2 the full intensity is 2.2, and it scales with k.
-        glow.intensity = Height * k;   // it dims as the cylinder shrinks toward its end
+        glow.intensity = 2.2f * k;   // it dims as the cylinder shrinks toward its end
         // Emission stops for the last half second, so sparkles that already exist fade out instead
         // of being cut off.
         if (age > duration && sparkles != null)

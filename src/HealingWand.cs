@@ -84,13 +84,13 @@ public class HealingWand : ChargedWand
         // The aim the wand goes by: the caster's fresh report when someone else holds it,
         // otherwise the local look.
         bool reported = !HeldByLocal && ReportFresh;
-        var a = reported ? reportedAim : Aim();
+        var aim = reported ? reportedAim : Aim();
         // This returns null, so nothing is cast at all.
-        if (a == null || a.Length < 4) { Plugin.Log.LogInfo("Healing Wand: no aim to cast with."); return null; }
-        if (a[0] < 0.5f)
+        if (aim == null || aim.Length < 4) { Plugin.Log.LogInfo("Healing Wand: no aim to cast with."); return null; }
+        if (aim[0] < 0.5f)
         {
-            var target = SemiFunc.PlayerAvatarGetFromPhotonID(Mathf.RoundToInt(a[1]));
-            if (target == null) { Plugin.Log.LogInfo($"Healing Wand: target {a[1]} not found."); return null; }
+            var target = SemiFunc.PlayerAvatarGetFromPhotonID(Mathf.RoundToInt(aim[1]));
+            if (target == null) { Plugin.Log.LogInfo($"Healing Wand: target {aim[1]} not found."); return null; }
             // A beam at a full-health player becomes kind 2, so CastUsesBattery lets it through
             // for free while it still draws a beam to their chest.
             if (IsFullHealth(target))
@@ -100,13 +100,13 @@ public class HealingWand : ChargedWand
                 return new[] { 2f, c.x, c.y, c.z };
             }
             Plugin.Log.LogInfo($"Healing Wand: {Name(caster)} beams {Name(target)} (aim from {(reported ? "caster's report" : "host")}).");
-            return new[] { 0f, a[1] };
+            return new[] { 0f, aim[1] };
         }
-        Plugin.Log.LogInfo(a[0] < 1.5f
+        Plugin.Log.LogInfo(aim[0] < 1.5f
             ? $"Healing Wand: {Name(caster)} casts the healing cylinder."
             : $"Healing Wand: {Name(caster)} aimed at nobody (free beam).");
         // The lookUp value at index 4 is dropped; Launch reads only the first four.
-        return new[] { a[0], a[1], a[2], a[3] };   // 1 cylinder | 2 miss
+        return new[] { aim[0], aim[1], aim[2], aim[3] };   // 1 cylinder | 2 miss
     }
 
     static string Name(PlayerAvatar p)
@@ -148,7 +148,7 @@ public class HealingWand : ChargedWand
             var p = MissPoint();
             return new[] { 2f, p.x, p.y, p.z, lookUp };
         }
-        return new[] { 0f, (float)target.photonView.ViewID, 0f, 0f, lookUp };
+        return new[] { 0f, target.photonView.ViewID, 0f, 0f, lookUp };
     }
 
     protected override void Update()
@@ -300,8 +300,8 @@ public class HealingWand : ChargedWand
         if (aura == null) BuildAura();
 
         aura.position = Tip.position;
-        // CastSeconds is reused here as the pulse depth: ±15 % of the size.
-        float size = 1f + CastSeconds * Mathf.Sin(Time.time * 6f);
+        // The pulse depth is ±15 % of the size.
+        float size = 1f + 0.15f * Mathf.Sin(Time.time * 6f);
         auraHalo.SetSize(0.12f * auraAmount * size);
         auraHalo.SetColor(new Color(Lime.r, Lime.g, Lime.b, 0.6f * auraAmount));
         var e = auraSparkles.emission;

@@ -78,13 +78,13 @@ internal class IceEncasement : MonoBehaviour
         }
 
         GameObject go = new GameObject("HWP Ice Encasement");
-        existing = go.AddComponent<IceEncasement>();
-        existing.crash = crash;
-        existing.enemy = enemy;
-        existing.until = seconds > 0f ? seconds : -1f;
-        existing.Setup(enemy);
-        active[enemy] = existing;
-        return existing;
+        var created = go.AddComponent<IceEncasement>();
+        created.crash = crash;
+        created.enemy = enemy;
+        created.until = seconds > 0f ? seconds : -1f;
+        created.Setup(enemy);
+        active[enemy] = created;
+        return created;
     }
 
     private void Setup(Enemy enemy)

@@ -102,7 +102,7 @@ internal class IceWall : MonoBehaviour
         {
             // Every chunk has its own height, so the top of the wall reads as
             // jagged ice, not the level line of a panel.
-            heights[i] = Mathf.Max(RiseSeconds, height + Range(-variation, variation));
+            heights[i] = Mathf.Max(0.3f, height + Range(-variation, variation));
             // Shards sit centred in equal slots across the wall. For example, a length of 3 with 3
             // pieces gives a width of 1 and centres at -1, 0 and 1.
             var x = -length / 2f + width * (i + 0.5f);
@@ -160,7 +160,7 @@ internal class IceWall : MonoBehaviour
         var center = transform.TransformPoint(new Vector3(0f, height / 2f, 0f));
         // Box flat on the ground like the wall itself (transform.rotation covers
         // the yaw), padded a little above the wall's height.
-        var halfExtents = new Vector3(length / 2f, height / 2f + RiseSeconds, thickness / 2f);
+        var halfExtents = new Vector3(length / 2f, height / 2f + 0.3f, thickness / 2f);
         // Players, dummies and fire areas in the same volume are put out as the wall rises.
         Elements.WallRises(center, halfExtents, transform.rotation);
         // Any number of enemies can be caught in one wall; each counts once.
@@ -187,9 +187,9 @@ internal class IceWall : MonoBehaviour
             // The captive is already inside the wall: let its colliders pass
             // through the wall's, so the two don't shove each other apart.
             var enemyColliders = LightningTargets.Body(enemy).GetComponentsInChildren<Collider>();
-            foreach (var target in enemyColliders)
-                foreach (var wall in colliders)
-                    if (target != null && wall != null) Physics.IgnoreCollision(target, wall, true);
+            foreach (var enemyCollider in enemyColliders)
+                foreach (var blockCollider in colliders)
+                    if (enemyCollider != null && blockCollider != null) Physics.IgnoreCollision(enemyCollider, blockCollider, true);
             if (authority)
             {
                 // Damage comes before the freeze, so a killed enemy is never frozen or stunned.
@@ -490,7 +490,7 @@ internal class IceWall : MonoBehaviour
         brokeAt = age;
         // Colliders are disabled at once, so freed enemies and players can pass while the shards
         // sink.
-        foreach (var target in colliders) if (target != null) target.enabled = false;
+        foreach (var blockCollider in colliders) if (blockCollider != null) blockCollider.enabled = false;
         // Disabling the obstacle removes the carve, so navigation through the line returns
         // immediately.
         obstacle.enabled = false;
@@ -500,7 +500,7 @@ internal class IceWall : MonoBehaviour
         for (var i = 0; i < blocks.Length; i++)
         {
             var x = blocks[i].localPosition.x;
-            IceShatter.Spawn(transform.TransformPoint(new Vector3(x, heights[i] * RiseSeconds, 0f)));
+            IceShatter.Spawn(transform.TransformPoint(new Vector3(x, heights[i] * 0.3f, 0f)));
             IceShatter.Spawn(transform.TransformPoint(new Vector3(x, heights[i] * 0.75f, 0f)));
         }
         if (shatter != null)

@@ -82,9 +82,9 @@ public class Icicle : MonoBehaviour
             bool world = ProjectileHits.World(pos, delta, HitRadius, held, out var worldHit);
             // The world distance limits the player check, so a player behind a wall is not hit.
             float worldDist = world ? Vector3.Distance(pos, worldHit.point) : float.MaxValue;
-            if (ProjectileHits.Player(pos, delta, HitRadius, worldDist, caster, out var enemy, out var at))
+            if (ProjectileHits.Player(pos, delta, HitRadius, worldDist, caster, out var victim, out var at))
             {
-                ProjectileHits.HurtPlayer(enemy, Damage, at);
+                ProjectileHits.HurtPlayer(victim, Damage, at);
                 Finish(at);
                 return;
             }

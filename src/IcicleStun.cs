@@ -80,7 +80,7 @@ namespace TaldaRo
                 {
                     cap.center = Vector3.zero;
                     cap.radius = Radius;
-                    cap.height = 0.6f;
+                    cap.height = Radius * 2f;
                 }
             }
 
