@@ -180,9 +180,8 @@ internal class Inferno : MonoBehaviour
             for (int i = 0; i < perRing; i++)
             {
                 float angle = i * Mathf.PI * 2f / Segments;
-                float rr = r;
                 vertices[j * perRing + i] =
-                    new Vector3(Mathf.Cos(angle) * rr, heights[j] * height, Mathf.Sin(angle) * rr);
+                    new Vector3(Mathf.Cos(angle) * r, heights[j] * height, Mathf.Sin(angle) * r);
                 colors[j * perRing + i] = new Color(color.r, color.g, color.b, alphas[j]);
             }
         }
@@ -489,13 +488,13 @@ internal class Inferno : MonoBehaviour
     {
         // Each tick deals half the per-second value, rounded. 30 dps gives 15 per tick, and a rate
         // under 1 rounds to 0.
-        int enemyHits = Mathf.RoundToInt(Settings.StaffInfernoEnemyDps.Value * Tick);
-        int allyHits = Mathf.RoundToInt(Settings.StaffInfernoAllyDps.Value * Tick);
+        int enemyDamage = Mathf.RoundToInt(Settings.StaffInfernoEnemyDps.Value * Tick);
+        int playerDamage = Mathf.RoundToInt(Settings.StaffInfernoAllyDps.Value * Tick);
         Vector3 top = floor + axis * height;
 
         // Everything inside the column, deduped.
         HashSet<Enemy> enemies = [];
-        HashSet<Transform> passing = [];   // the non-combat dummy path, below
+        HashSet<Transform> dummiesHit = [];   // the non-combat dummy path, below
         HashSet<PhysGrabObjectImpactDetector> inside = [];
         foreach (Collider col in Physics.OverlapCapsule(floor, top, radius, ~0, QueryTriggerInteraction.Ignore))
         {
@@ -518,9 +517,9 @@ internal class Inferno : MonoBehaviour
                 : col.transform.root;
             // The rigidbody, or failing that the hierarchy root, is the key, so a dummy with many
             // colliders is hit once per tick.
-            if (passing.Add(root))
+            if (dummiesHit.Add(root))
             {
-                col.SendMessageUpwards("TargetDummyHit", new[] { (float)enemyHits, 0f, 1f, 0f },
+                col.SendMessageUpwards("TargetDummyHit", new[] { enemyDamage, 0f, 1f, 0f },
                     SendMessageOptions.DontRequireReceiver);
             }
         }
@@ -532,13 +531,13 @@ internal class Inferno : MonoBehaviour
             // The axis component is removed so the push points straight out from the column. An
             // enemy exactly on the axis is pushed along world up.
             radial -= axis * Vector3.Dot(radial, axis);
-            LightningTargets.Hurt(enemy, enemyHits,
+            LightningTargets.Hurt(enemy, enemyDamage,
                 radial.sqrMagnitude > 0.0001f ? radial.normalized : Vector3.up);
         }
 
         // This return comes after enemies and valuables are done, so a zero ally rate spares only
         // players.
-        if (allyHits <= 0) return;
+        if (playerDamage <= 0) return;
         foreach (PlayerAvatar player in SemiFunc.PlayerGetList())
         {
             if (player == null || player.playerHealth == null) continue;
@@ -556,7 +555,7 @@ internal class Inferno : MonoBehaviour
                 if ((rel - axis * t).magnitude <= radius + 0.3f) { inFire = true; break; }
             }
             if (!inFire) continue;
-            ProjectileHits.HurtPlayer(player, allyHits, player.transform.position + Vector3.up);
+            ProjectileHits.HurtPlayer(player, playerDamage, player.transform.position + Vector3.up);
         }
     }
 

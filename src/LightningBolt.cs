@@ -99,9 +99,9 @@ internal class LightningBolt : MonoBehaviour
                 Vector3 start = points[Random.Range(1, points.Count - 2)];
                 float forkLength = Mathf.Min(0.8f,
                     Vector3.Distance(from, to) * Random.Range(0.12f, 0.3f));
-                Vector3 outFromTarget = ((to - from).normalized + Random.insideUnitSphere * 0.9f)
+                Vector3 forkDirection = ((to - from).normalized + Random.insideUnitSphere * 0.9f)
                     .normalized;
-                LightningLook.Jag(forkPoints, start, start + outFromTarget * forkLength, 0.25f);
+                LightningLook.Jag(forkPoints, start, start + forkDirection * forkLength, 0.25f);
                 LightningLook.Apply(fork, forkPoints);
                 fork.enabled = true;
             }

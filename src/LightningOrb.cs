@@ -214,10 +214,10 @@ internal class LightningOrb : MonoBehaviour
             if(picked != null && staff != null)
             {
                 int perBolt = Mathf.Max(1, Settings.LightningChargesPerBolt.Value);
-                int chain = Mathf.Clamp(
+                int maxTargets = Mathf.Clamp(
                     Settings.LightningMaxTargets.Value, 1, perBolt);
                 staff.HostOrbStrike(this, LightningTargets.ChainFrom(
-                    picked, Settings.LightningChainRange.Value, chain));
+                    picked, Settings.LightningChainRange.Value, maxTargets));
             }
         }
     }

@@ -75,7 +75,7 @@ public class LightningStaff : LightningWand
         base.Update();
 
         // The arming state is updated locally and reported to the others when it changes.
-        bool armStarted = arming.Update(
+        bool changed = arming.Update(
             HeldByLocal, HolderPitch, HolderView, PhysGrabObject, Holder,
             Settings.LStaffLookUpAngle.Value, 0f,
             Settings.LStaffChargeUpSeconds.Value);
@@ -84,7 +84,7 @@ public class LightningStaff : LightningWand
         if(arming.ChargeStarted)
             ChargedWand.Say(Settings.LStaffChargeUpLine.Value);
         // The state is sent only on frames where Update reports a change, not every frame.
-        if(!armStarted)
+        if(!changed)
             return;
 
         try
@@ -163,12 +163,12 @@ public class LightningStaff : LightningWand
             // Launched from just in front of the tip, towards what the holder is aiming at.
             Vector3 start = Tip.position + Tip.forward *
                 (0.35f + Mathf.Clamp(Settings.LStaffOrbRadius.Value / 3f, 0.1f, 0.5f));
-            Vector3 boltDirection = Crosshair(origin, direction, 60f) - start;
+            Vector3 orbDirection = Crosshair(origin, direction, 60f) - start;
             // A crosshair less than 1 unit from the start gives an unreliable direction, so the
             // raw aim is used instead.
-            boltDirection = boltDirection.sqrMagnitude < 1f
+            orbDirection = orbDirection.sqrMagnitude < 1f
                 ? direction
-                : boltDirection.normalized;
+                : orbDirection.normalized;
             Plugin.Log.LogInfo(
                 $"Lightning Staff: lightning orb cast.");
             // Layout: tag 5, start xyz, direction xyz, then the orb id; Launch requires at least 8
@@ -176,7 +176,7 @@ public class LightningStaff : LightningWand
             return new float[]
             {
                 5f, start.x, start.y, start.z,
-                boltDirection.x, boltDirection.y, boltDirection.z, ++orbCounter
+                orbDirection.x, orbDirection.y, orbDirection.z, ++orbCounter
             };
         }
 
@@ -197,7 +197,7 @@ public class LightningStaff : LightningWand
         int perBolt = Mathf.Max(1, Settings.LightningChargesPerBolt.Value);
         // A chain never holds more targets than charges per bolt, so each target can receive at
         // least one charge.
-        int chain = Mathf.Clamp(Settings.LightningMaxTargets.Value, 1, perBolt);
+        int maxTargets = Mathf.Clamp(Settings.LightningMaxTargets.Value, 1, perBolt);
         // Layout: tag 4, strike count, then for each strike a chain id followed by that chain's
         // targets.
         List<float> data = new List<float> { 4f, strikes };
@@ -208,7 +208,7 @@ public class LightningStaff : LightningWand
         {
             List<Enemy> chained = LightningTargets.ChainFrom(
                 onScreen[i % onScreen.Count],
-                Settings.LightningChainRange.Value, chain);
+                Settings.LightningChainRange.Value, maxTargets);
             data.Add(NextChainId());
             int[] charges = AppendTargets(data, chained, perBolt);
             // Kept in strike order so Launch can pair the host's enemy objects with the packed
