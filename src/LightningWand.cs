@@ -241,8 +241,8 @@ namespace TaldaRo
 
             // At least one charge per bolt. The target cap is kept between 1 and that count, so
             // there are never more targets than charges.
-            int cpb = Mathf.Max(1, Settings.LightningChargesPerBolt.Value);
-            int cap = Mathf.Clamp(Settings.LightningMaxTargets.Value, 1, cpb);
+            int chargesPerBolt = Mathf.Max(1, Settings.LightningChargesPerBolt.Value);
+            int cap = Mathf.Clamp(Settings.LightningMaxTargets.Value, 1, chargesPerBolt);
             Vector3 end;
             var picked = LightningTargets.Pick(origin, dir, Settings.LightningRange.Value,
                 AimConeDegrees, Settings.LightningChainRange.Value, cap, PhysGrabObject, holder, out end);
@@ -254,7 +254,7 @@ namespace TaldaRo
 
             // The charges are split across the chain. Ids are per-shot so a
             // second bolt never plugs into the first one's jumps.
-            int[] counts = LightningTargets.Split(cpb, picked.Count);
+            int[] counts = LightningTargets.Split(chargesPerBolt, picked.Count);
             hostChain = picked;
             // Kind 0 layout is {0, count, id}, then five floats per target. For example, two
             // targets make 3 + 10 = 13 floats.
@@ -368,7 +368,7 @@ namespace TaldaRo
             // Up to 12% dimmer, scaled by progress, so there is no flicker at the start.
             float flicker = 1f - 0.12f * progress * UnityEngine.Random.value;
             // Radius runs from 0.015 to 0.1. SetSize takes the diameter.
-            float radius = 0.1f * Mathf.Lerp(0.15f, 1f, eased) * flicker;
+            float radius = MaxGlowRadius * Mathf.Lerp(0.15f, 1f, eased) * flicker;
             chargeGlow.SetSize(radius * 2f);
             // Over the wind-up, green moves 30% towards 1, blue gains 0.3 and alpha rises from
             // 0.35 to 0.95, so the glow whitens.
@@ -405,12 +405,12 @@ namespace TaldaRo
             if (Mathf.Approximately(d[0], 8f) && d.Length >= 5)                // free bolt onto an ally
             {
                 // The point where the host found the bolt hitting the ally.
-                var origin = new Vector3(d[1], d[2], d[3]);
+                var hitPoint = new Vector3(d[1], d[2], d[3]);
                 // host: the ally it picked; everyone else resolves it by view id.
                 PlayerAvatar ally = IsHost ? hostAlly : SemiFunc.PlayerAvatarGetFromPhotonID(Mathf.RoundToInt(d[4]));
                 // Cleared so the next shot can't reuse this ally.
                 hostAlly = null;
-                LightningChain.SpawnMiss(Tip, origin, null);
+                LightningChain.SpawnMiss(Tip, hitPoint, null);
                 if (ally != null)
                 {
                     ShockEffect.Create(ally.transform, new Vector3(0f, 0.8f, 0f), new Vector3(0.3f, 0.75f, 0.3f), 1f, crackleSound, 0.8f);
@@ -418,7 +418,7 @@ namespace TaldaRo
                 // Everyone draws the hit, but only the host deals damage.
                 if (IsHost && ally != null)
                 {
-                    ProjectileHits.HurtPlayer(ally, AllyBoltDamage, origin);
+                    ProjectileHits.HurtPlayer(ally, AllyBoltDamage, hitPoint);
                 }
                 return;
             }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace TaldaRo
 {
-    // Reads the mesh bundles the weapon scripts wear: .hwm files compiled into
+    // Reads the mesh bundles the weapon scripts wear: .mesh files compiled into
     // the plugin as embedded resources, so the mod carries no loose asset
     // folder. Each weapon asks for a model by file and model name.
     internal static class MeshLibrary

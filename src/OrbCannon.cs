@@ -219,7 +219,6 @@ public class OrbCannon : MonoBehaviour
         // it is within the load range of the barrel.
         EnemyValuable best = null;
         float bestScore = float.MaxValue;
-        Vector3 rearPt = transform.TransformPoint(rearLocal);
         Vector3 muzzle = Muzzle;
         float slack = Settings.OrbLoadRange.Value;
 
@@ -232,7 +231,7 @@ public class OrbCannon : MonoBehaviour
             float r = OrbRadius(ev);
 
             // Must be within reach of the barrel.
-            Vector3 onBore = ClosestOnSegment(rearPt, muzzle, c);
+            Vector3 onBore = ClosestOnSegment(RearPoint, muzzle, c);
             // The gap between the orb's surface and the bore's surface, measured from the nearest
             // point on the rear-to-muzzle segment, must not exceed the load range.
             if (Vector3.Distance(onBore, c) - r - BoreRadius > slack) continue;
@@ -595,7 +594,7 @@ public class OrbCannon : MonoBehaviour
         {
             if (pa == shooter || !ProjectileHits.Alive(pa) || !pa.gameObject.activeInHierarchy)
                 continue;
-            Vector3 chest = pa.transform.position + Vector3.up * FlowSpeed;
+            Vector3 chest = pa.transform.position + Vector3.up * 0.9f;
             // Aimed at the chest, 0.9 m above the player's position, with 0.3 m of extra range.
             if (!InCone(from, dir, chest, range + 0.3f, half) || Blocked(from, chest)) continue;
             targets.Add((Vector3.Distance(from, chest), null, null, pa));
@@ -619,7 +618,7 @@ public class OrbCannon : MonoBehaviour
                 // The player is checked again at the moment of the hit, since the wave may arrive
                 // after they have died.
                 if (ProjectileHits.Alive(tgt.pa))
-                    ProjectileHits.HurtPlayer(tgt.pa, damage, tgt.pa.transform.position + Vector3.up * FlowSpeed);
+                    ProjectileHits.HurtPlayer(tgt.pa, damage, tgt.pa.transform.position + Vector3.up * 0.9f);
                 continue;
             }
             // A collider destroyed while the wave travelled compares equal to null and is skipped.
@@ -784,10 +783,10 @@ public class OrbCannon : MonoBehaviour
 
         loadedOrb = null;
 
-        GameObject lg = new GameObject("Loaded Orb Light");
-        lg.transform.SetParent(transform, false);
-        lg.transform.localPosition = muzzleLocal;
-        loadedLight = lg.AddComponent<Light>();
+        GameObject lightObject = new GameObject("Loaded Orb Light");
+        lightObject.transform.SetParent(transform, false);
+        lightObject.transform.localPosition = muzzleLocal;
+        loadedLight = lightObject.AddComponent<Light>();
         loadedLight.type = LightType.Point;
         loadedLight.color = friendship ? OrbTubes.LiquidBlue : Pink;
         loadedLight.range = 2.5f;
@@ -841,7 +840,7 @@ public class OrbCannon : MonoBehaviour
             // pulse runs from 0 to 1 with a period of about 1.96 s (2π / 3.2).
             float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 3.2f);
             if (glowTrace != null)
-                glowTrace.color = Color.Lerp(Pink, PinkLight, pulse * ReportMaxAge);
+                glowTrace.color = Color.Lerp(Pink, PinkLight, pulse * 0.6f);
             if (tubes != null && tubes.Glow != null)
             {
                 tubes.Glow.mainTextureOffset = new Vector2(-Time.time * FlowSpeed, 0f);

@@ -181,7 +181,7 @@ static class OrbCannonBuilder
         // Only x and y are scaled, so the bore widens with the orb. Length comes from the parent's
         // lenScale.
         tube.transform.localScale = new Vector3(s, s, 1f);
-        var top = MeshLibrary.Attach(optic, visuals.transform, "Optic", shotgunMat,
+        MeshLibrary.Attach(optic, visuals.transform, "Optic", shotgunMat,
             new Vector3(0f, sleeve, 0f));
         MeshLibrary.Attach(grips, visuals.transform, "Grips", shotgunMat, new Vector3(0f, -sleeve, 0f));
 

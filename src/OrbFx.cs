@@ -18,8 +18,7 @@ namespace TaldaRo
                     var shader = Shader.Find("Sprites/Default");
                     if (shader != null)
                     {
-                        var material = new Material(shader) { name = "HWP Orb Glow" };
-                        unlit = material;
+                        unlit = new Material(shader) { name = "HWP Orb Glow" };
                     }
                 }
                 return unlit;
@@ -88,8 +87,7 @@ namespace TaldaRo
             var go = new GameObject("HWP Cannon Laser Flare")
                 { transform = { position = at, rotation =
                     Quaternion.LookRotation(dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.forward) } };
-            var fx = go.AddComponent<LaserFlareFx>();
-            fx.Setup(color, light);
+            go.AddComponent<LaserFlareFx>().Setup(color, light);
         }
 
         // A quick flare + self-fading light for the muzzle.
@@ -299,9 +297,9 @@ namespace TaldaRo
             mesh.MarkDynamic();
 
             // This is the vertex count of one copy, and the second copy's indices start here.
-            const int apex = (Rings + 1) * Around;
-            dirs = new Vector3[apex];
-            polar = new float[apex];
+            const int vertsPerCopy = (Rings + 1) * Around;
+            dirs = new Vector3[vertsPerCopy];
+            polar = new float[vertsPerCopy];
             for (var i = 0; i <= Rings; i++)
                 for (var k = 0; k < Around; k++)
                 {
@@ -319,7 +317,7 @@ namespace TaldaRo
             // vertex count.
             for (var copy = 0; copy < 2; copy++)
             {
-                var o = copy * apex;
+                var o = copy * vertsPerCopy;
                 for (var i = 0; i < Rings; i++)
                     for (var k = 0; k < Around; k++)
                     {
@@ -362,7 +360,7 @@ namespace TaldaRo
             // point.
             var dist = Mathf.Max(0.15f, speed * t);                 // shell front, held at the tip
             var hold = range / speed;                               // when the shell hits its range
-            var gone = t <= hold ? 1f : 1f - Mathf.Clamp01((t - hold) / FadeSeconds);
+            var fade = t <= hold ? 1f : 1f - Mathf.Clamp01((t - hold) / FadeSeconds);
             // The shell reaches full strength at t = 1/12 s, about 0.083 s.
             var emerge = Mathf.Clamp01(t * 12f);                    // grows out of the focus point
 
@@ -373,7 +371,7 @@ namespace TaldaRo
                 // The inner copy sits at 90% of the distance with 45% strength, which layers the
                 // front.
                 var gap = copy == 0 ? dist : dist * 0.9f;
-                var strength = (copy == 0 ? 1f : 0.45f) * gone * emerge;
+                var strength = (copy == 0 ? 1f : 0.45f) * fade * emerge;
                 for (var v = 0; v < dirs.Length; v++)
                 {
                     var p = polar[v];

@@ -171,17 +171,17 @@ public class OrbShot : MonoBehaviour
                 continue;
 
             //An overlap at the start of the sweep reports distance 0 and a zero point.
-            var overSphere = h.distance <= 0f && h.point == Vector3.zero;
+            var startOverlap = h.distance <= 0f && h.point == Vector3.zero;
             // Before arming, start overlaps and grabbable non-enemy objects are ignored.
-            if (!armed && (overSphere || (!isEnemy && grab != null)))
+            if (!armed && (startOverlap || (!isEnemy && grab != null)))
                 continue;
 
-            var d = overSphere ? 0f : h.distance;
+            var d = startOverlap ? 0f : h.distance;
             if (d < bestDist)
             {
                 bestDist = d;
                 best = h;
-                if (overSphere)
+                if (startOverlap)
                     best.point = from;
             }
         }
@@ -256,12 +256,12 @@ public class OrbShot : MonoBehaviour
                 continue;
 
             //Players are hurt below, once each
-            var gotRigidbody = col.GetComponentInParent<EnemyRigidbody>() != null
+            var isEnemy = col.GetComponentInParent<EnemyRigidbody>() != null
                             || col.GetComponentInParent<Enemy>() != null;
             // Anything that is neither an enemy nor a player is also hurt. Players are handled
             // only in the loop below.
-            var other = !gotRigidbody && col.GetComponentInParent<PlayerAvatar>() == null;
-            if (gotRigidbody || other)
+            var other = !isEnemy && col.GetComponentInParent<PlayerAvatar>() == null;
+            if (isEnemy || other)
             {
                 // Keyed by EnemyKey, so an enemy with several colliders is hurt once.
                 damaged.Add(key);
