@@ -205,7 +205,6 @@ internal class OrbSight
     internal static GameObject CopyHeadModel(
         PlayerAvatar p, Transform parent, float sizeAcross, Vector3 localPosition, bool spin)
     {
-        Transform root = parent;
         PlayerDeathHead dh = DeathHeadField != null
             ? DeathHeadField.GetValue(p) as PlayerDeathHead
             : null;
@@ -238,7 +237,7 @@ internal class OrbSight
                 }
             }
 
-        int layer = root.gameObject.layer;
+        int layer = parent.gameObject.layer;
         foreach (Transform t in copy.GetComponentsInChildren<Transform>(true))
         {
             t.gameObject.layer = layer;
@@ -285,7 +284,7 @@ internal class OrbSight
         // A pivot holding a child that spins in place.
         GameObject pivot = new GameObject("Head Copy");
         pivot.layer = layer;
-        pivot.transform.SetParent(root, false);
+        pivot.transform.SetParent(parent, false);
         pivot.transform.localPosition = localPosition;
         GameObject spinner = new GameObject("Spin");
         spinner.layer = layer;

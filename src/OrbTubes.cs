@@ -225,22 +225,22 @@ internal static class OrbTubes
     /// starts and the point where it ends, running on to the back of the body.</summary>
     static List<Vector2> TracePath(float[] t)
     {
-        var m = t[0] * Mathf.Deg2Rad;
+        var theta = t[0] * Mathf.Deg2Rad;
         // Paths run from 0.44 down to -0.61 along the axis. Corner distances must fall in order
         // between these, because ThetaAt expects x never to increase.
-        var xy = new List<Vector2> { new(0.44f, m) };
+        var xy = new List<Vector2> { new(0.44f, theta) };
         // Pairs are read while both values exist; a trailing odd value is ignored.
         for (var i = 1; i + 1 < t.Length; i += 2)
         {
             var yr = t[i];
             var d = t[i + 1] * Mathf.Deg2Rad;
-            xy.Add(new Vector2(yr, m));
-            m += d;
+            xy.Add(new Vector2(yr, theta));
+            theta += d;
             // The axial drop equals the arc R·|d| on the body, so each turn is a 45° diagonal on
             // the surface. For 14°: 0.120 × 0.244 ≈ 0.029 m.
-            xy.Add(new Vector2(yr - R * Mathf.Abs(d), m));
+            xy.Add(new Vector2(yr - R * Mathf.Abs(d), theta));
         }
-        xy.Add(new Vector2(-0.61f, m));
+        xy.Add(new Vector2(-0.61f, theta));
         return xy;
     }
 
@@ -315,7 +315,6 @@ internal static class OrbTubes
     {
         var vStart = m.V.Count;
         var dist = 0f;
-        const float tileLength = TileLength;
 
         for (var i = 0; i < s.Count; i++)
         {
@@ -338,7 +337,7 @@ internal static class OrbTubes
                 m.V.Add(center + dir * r);
                 m.N.Add(dir);
                 // u is in tiles, e.g. 0.3 m along the tube is 6 repeats of the flow texture.
-                m.UV.Add(new Vector2(dist / tileLength, k / (float)Sides));
+                m.UV.Add(new Vector2(dist / TileLength, k / (float)Sides));
             }
         }
         var stride = Sides + 1;

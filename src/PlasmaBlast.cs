@@ -231,7 +231,7 @@ namespace TaldaRo
             Tick();
             // Well after the core and shell (0.3 s), the ring (0.45 s) and the arcs and light (1.1
             // s) are gone, so the puffs can finish.
-            if (t >= 2.3000002f)
+            if (t >= Life + 1.2f)
                 Destroy(gameObject);
         }
 
@@ -261,7 +261,7 @@ namespace TaldaRo
             }
 
             // Arcs: strong at first, guttering out.
-            float life01 = Mathf.Clamp01(1f - (t - 0.15f) / 0.95000005f);
+            float life01 = Mathf.Clamp01(1f - (t - 0.15f) / (Life - 0.15f));
             var pos = transform.position;
             for (int i = 0; i < Arcs; i++)
             {

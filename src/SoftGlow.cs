@@ -117,14 +117,14 @@ namespace TaldaRo
 
             // The size is in world metres: the parent's scale is undone, but the glow still shrinks
             // with the hosting item when that item is scaled down.
-            float parent = transform.parent != null ? Mathf.Abs(transform.parent.lossyScale.x) : 1f;
+            float parentScale = transform.parent != null ? Mathf.Abs(transform.parent.lossyScale.x) : 1f;
             // The item's scale is clamped to 1, so it can only shrink the glow, never enlarge it.
-            float chain = item != null ? Mathf.Clamp01(Mathf.Abs(item.lossyScale.x)) : 1f;
-            float intended = metres * chain;
+            float itemScale = item != null ? Mathf.Clamp01(Mathf.Abs(item.lossyScale.x)) : 1f;
+            float intended = metres * itemScale;
 
             // Prevents dividing by a zero or near-zero parent scale, and hides glows that are too
             // small to see.
-            if (parent < 0.0001f || intended <= 0.0001f)
+            if (parentScale < 0.0001f || intended <= 0.0001f)
             {
                 quad.enabled = false;
                 return;
@@ -133,7 +133,7 @@ namespace TaldaRo
             quad.enabled = true;
             // For example, 0.3 m under a parent of scale 0.5 gives a local scale of 0.6, which is
             // 0.3 m in the world.
-            float scale = intended / parent;
+            float scale = intended / parentScale;
             quad.transform.localScale = new Vector3(scale, scale, scale);
         }
 

@@ -143,7 +143,7 @@ namespace TaldaRo
             colour.enabled = true;
             Gradient gradient = new Gradient();
             gradient.SetKeys(
-                new GradientColorKey[] { new GradientColorKey(palette.Hot, 0f), new GradientColorKey(palette.Glow, FlashSeconds), new GradientColorKey(palette.Cool, 1f) },
+                new GradientColorKey[] { new GradientColorKey(palette.Hot, 0f), new GradientColorKey(palette.Glow, 0.4f), new GradientColorKey(palette.Cool, 1f) },
                 new GradientAlphaKey[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.1f), new GradientAlphaKey(0.8f, 0.6f), new GradientAlphaKey(0f, 1f) });
             colour.color = gradient;
 
