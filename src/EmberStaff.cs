@@ -68,7 +68,7 @@ public class EmberStaff : ChargedWand
         infernoBurn = MakeSound("inferno_burn.pcm", 0.75f);
         fireSound = MakeSound("inferno_burn.pcm", 0.4f);
         armSound = MakeSound("staff_arm_fire.pcm", 0.8f);
-        arming = new StaffArming(() => InfernoRing.Create(Settings.StaffRingRadius.Value),
+        arming = new StaffArming(() => InfernoRing.Create(Settings.StaffInfernoRadius.Value),
             true);
     }
 

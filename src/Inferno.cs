@@ -66,7 +66,7 @@ internal class Inferno : MonoBehaviour
 
         floor = floorPoint;
         duration = Settings.StaffInfernoSeconds.Value;
-        radius = Settings.StaffRingRadius.Value;
+        radius = Settings.StaffInfernoRadius.Value;
         // Local Y becomes the column axis. Every child below is built along local Y and inherits
         // this rotation.
         transform.SetPositionAndRotation(floor, Quaternion.FromToRotation(Vector3.up, axis));
@@ -489,7 +489,7 @@ internal class Inferno : MonoBehaviour
         // Each tick deals half the per-second value, rounded. 30 dps gives 15 per tick, and a rate
         // under 1 rounds to 0.
         int enemyDamage = Mathf.RoundToInt(Settings.StaffInfernoEnemyDps.Value * Tick);
-        int playerDamage = Mathf.RoundToInt(Settings.StaffInfernoAllyDps.Value * Tick);
+        int playerDamage = Mathf.RoundToInt(Settings.StaffInfernoPlayerDps.Value * Tick);
         Vector3 top = floor + axis * height;
 
         // Everything inside the column, deduped.

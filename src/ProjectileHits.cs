@@ -200,14 +200,14 @@ namespace TaldaRo
                 }
                 else
                 {
-                    float cross = Vector3.Dot(first, second);
-                    float denominator = (firstLengthSq * secondLengthSq) - (cross * cross);
+                    float firstDotSecond = Vector3.Dot(first, second);
+                    float denominator = (firstLengthSq * secondLengthSq) - (firstDotSecond * firstDotSecond);
                     // Parallel segments give a near-zero denominator; s = 0 then picks the start
                     // of the first segment.
                     s = denominator > 1e-08f
-                        ? Mathf.Clamp01(((cross * secondDotOffset) - (firstDotOffset * secondLengthSq)) / denominator)
+                        ? Mathf.Clamp01(((firstDotSecond * secondDotOffset) - (firstDotOffset * secondLengthSq)) / denominator)
                         : 0f;
-                    t = ((cross * s) + secondDotOffset) / secondLengthSq;
+                    t = ((firstDotSecond * s) + secondDotOffset) / secondLengthSq;
                     // When t falls outside the second segment it is clamped and s recomputed
                     // against the clamped end.
                     if (t < 0f)
@@ -218,7 +218,7 @@ namespace TaldaRo
                     else if (t > 1f)
                     {
                         t = 1f;
-                        s = Mathf.Clamp01((cross - firstDotOffset) / firstLengthSq);
+                        s = Mathf.Clamp01((firstDotSecond - firstDotOffset) / firstLengthSq);
                     }
                 }
             }

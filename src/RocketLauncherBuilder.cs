@@ -64,7 +64,7 @@ namespace TaldaRo
             WeaponBuilder.FitColliders(transform,
                 (new Vector3(0f, 0f, -0.206f), new Vector3(0.1f, 0.1f, 0.69f)),
                 (new Vector3(0f, 0f, 0.27f), new Vector3(0.1f, 0.1f, 0.26f)),
-                (new Vector3(0f, -0.106f, 0f - 0.014f), new Vector3(0.04f, 0.115f, 0.05f)),
+                (new Vector3(0f, -0.106f, -0.014f), new Vector3(0.04f, 0.115f, 0.05f)),
                 (new Vector3(0f, -0.081f, -0.128f), new Vector3(0.04f, 0.085f, 0.046f)));
 
             WeaponBuilder.SetForceGrabPoint(transform, new Vector3(0f, -0.09f, -0.02f));

@@ -96,9 +96,9 @@ internal static class Settings
     internal static ConfigEntry<bool> LightningBoltHitsAllies;
 
     // Ember Staff
-    internal static ConfigEntry<int> StaffCasts, StaffFireballs, StaffInfernoEnemyDps, StaffInfernoAllyDps, StaffInfernoValuableBreak, StaffInfernoBatteryBars;
+    internal static ConfigEntry<int> StaffBars, StaffFireballs, StaffInfernoEnemyDps, StaffInfernoPlayerDps, StaffInfernoValuableBreak, StaffInfernoBatteryBars;
     internal static ConfigEntry<float> StaffReloadSeconds, StaffChargeSeconds, StaffVolleyGap, StaffLookUpAngle;
-    internal static ConfigEntry<float> StaffRingRadius, StaffCastRange, StaffInfernoSeconds, StaffInfernoValuableBreakSeconds, StaffInfernoAfterburnSeconds, StaffInfernoMaxHeight;
+    internal static ConfigEntry<float> StaffInfernoRadius, StaffCastRange, StaffInfernoSeconds, StaffInfernoValuableBreakSeconds, StaffInfernoAfterburnSeconds, StaffInfernoMaxHeight;
     internal static ConfigEntry<string> StaffVoiceLines;
     internal static ConfigEntry<float> StaffChargeUpSeconds;
     internal static ConfigEntry<string> StaffChargeUpLine, StaffReleaseLine;
@@ -250,17 +250,17 @@ internal static class Settings
 
         // At the defaults, 24 bars buy 24 volleys, 8 infernos at 3 bars each, or any mix of the
         // two.
-        StaffCasts = cfg.Bind("Ember Staff", "BarsPerCharge", 24, new ConfigDescription("Battery bars per full charge. A volley uses one; an inferno uses InfernoBatteryBars.", new AcceptableValueRange<int>(1, 50)));
+        StaffBars = cfg.Bind("Ember Staff", "BarsPerCharge", 24, new ConfigDescription("Battery bars per full charge. A volley uses one; an inferno uses InfernoBatteryBars.", new AcceptableValueRange<int>(1, 50)));
         StaffReloadSeconds = cfg.Bind("Ember Staff", "ReloadSeconds", 2f, new ConfigDescription("Seconds after a cast until the staff is ready again.", new AcceptableValueRange<float>(0.2f, 60f)));
         StaffChargeSeconds = cfg.Bind("Ember Staff", "ChargeSeconds", 2f, new ConfigDescription("Seconds the volley's fireballs grow at the head before they fly (like the Ember Wand).", new AcceptableValueRange<float>(0.1f, 10f)));
         StaffFireballs = cfg.Bind("Ember Staff", "FireballsPerVolley", 3, new ConfigDescription("Fireballs per volley. Each is an Ember Wand fireball (same damage and splash, set in [Ember Wand]).", new AcceptableValueRange<int>(1, 10)));
         StaffVolleyGap = cfg.Bind("Ember Staff", "VolleyGap", 0.2f, new ConfigDescription("Seconds between one fireball of the volley and the next.", new AcceptableValueRange<float>(0f, 2f)));
         StaffLookUpAngle = cfg.Bind("Ember Staff", "LookUpAngle", 50f, new ConfigDescription("How far up (degrees above level) to point the staff to charge the inferno (or, once ready, put it away again).", new AcceptableValueRange<float>(10f, 89f)));
-        StaffRingRadius = cfg.Bind("Ember Staff", "InfernoRadiusMetres", 2f, new ConfigDescription("Radius in metres of the inferno (and of the ring that shows where it will be).", new AcceptableValueRange<float>(0.2f, 5f)));
+        StaffInfernoRadius = cfg.Bind("Ember Staff", "InfernoRadiusMetres", 2f, new ConfigDescription("Radius in metres of the inferno (and of the ring that shows where it will be).", new AcceptableValueRange<float>(0.2f, 5f)));
         StaffCastRange = cfg.Bind("Ember Staff", "InfernoRange", 20f, new ConfigDescription("How far away, in metres, the inferno can be cast.", new AcceptableValueRange<float>(2f, 60f)));
         StaffInfernoSeconds = cfg.Bind("Ember Staff", "InfernoSeconds", 8f, new ConfigDescription("How long the inferno burns.", new AcceptableValueRange<float>(1f, 60f)));
         StaffInfernoEnemyDps = cfg.Bind("Ember Staff", "InfernoEnemyDamagePerSecond", 100, new ConfigDescription("Damage a second to enemies in the inferno.", new AcceptableValueRange<int>(0, 5000)));
-        StaffInfernoAllyDps = cfg.Bind("Ember Staff", "InfernoPlayerDamagePerSecond", 50, new ConfigDescription("Damage a second to players in the inferno, the caster included.", new AcceptableValueRange<int>(0, 1000)));
+        StaffInfernoPlayerDps = cfg.Bind("Ember Staff", "InfernoPlayerDamagePerSecond", 50, new ConfigDescription("Damage a second to players in the inferno, the caster included.", new AcceptableValueRange<int>(0, 1000)));
         StaffInfernoValuableBreak = cfg.Bind("Ember Staff", "InfernoValuableDamage", 1, new ConfigDescription("How hard the inferno damages valuables in it, as the game's own breaks: 0 = not at all, 1 = a light break (1% of the original value for the toughest valuables, up to 10% for the most fragile), 2 = medium (5–50%), 3 = heavy (10–100%).", new AcceptableValueRange<int>(0, 3)));
         StaffInfernoValuableBreakSeconds = cfg.Bind("Ember Staff", "InfernoValuableDamageSeconds", 1f, new ConfigDescription("Seconds between the inferno's breaks on each valuable in it.", new AcceptableValueRange<float>(0.25f, 10f)));
         // The afterburn reads the Ember Wand's burn settings, so changing those changes the

@@ -241,9 +241,9 @@ internal class ShockEffect : MonoBehaviour
         }
 
         // Width is reapplied every frame so the fade shrinks the arcs smoothly between redraws.
-        float thickness = Mathf.Max(extents.x, extents.y, extents.z);
+        float size = Mathf.Max(extents.x, extents.y, extents.z);
         for(int i = 0; i < arcs.Length; i++)
-            arcs[i].widthMultiplier = Mathf.Clamp(thickness * 0.06f, 0.008f, 0.04f) * fade;
+            arcs[i].widthMultiplier = Mathf.Clamp(size * 0.06f, 0.008f, 0.04f) * fade;
         // Once fading starts, emission is switched off and the sparks already thrown live out
         // their own lifetime.
         if(fade < 1f)

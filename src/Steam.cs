@@ -75,9 +75,9 @@ internal class Steam : MonoBehaviour
             });
         col.color = g;
 
-        var size_ = ps.sizeOverLifetime;
-        size_.enabled = true;
-        size_.size = new ParticleSystem.MinMaxCurve(1f,
+        var sizeOverLifetime = ps.sizeOverLifetime;
+        sizeOverLifetime.enabled = true;
+        sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f,
             new AnimationCurve(new Keyframe(0f, 0.5f), new Keyframe(1f, 1.8f)));
 
         var noise = ps.noise;

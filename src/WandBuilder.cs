@@ -166,8 +166,8 @@ internal static class WandBuilder
             "EmberStaff_Body", "EmberStaff_Tip",
             $"The Ember Wand, upgraded. Hurls {fireballs} fireballs one after another. Point it at the sky to ready an inferno, " +
             $"then aim at the floor and cast: a pillar of fire reaching the ceiling for {Settings.StaffInfernoSeconds.Value:0} s, " +
-            $"{Settings.StaffInfernoEnemyDps.Value} damage a second to enemies and {Settings.StaffInfernoAllyDps.Value} to players.",
-            StaffPrice(Settings.EmberPriceMultiplier.Value), Settings.StaffCasts.Value,
+            $"{Settings.StaffInfernoEnemyDps.Value} damage a second to enemies and {Settings.StaffInfernoPlayerDps.Value} to players.",
+            StaffPrice(Settings.EmberPriceMultiplier.Value), Settings.StaffBars.Value,
             Settings.StaffReloadSeconds.Value, MakeClip("HWP Silence", new float[64]), StaffShape);
         UpgradeOnly(go, EmberName);
         return go;
@@ -240,7 +240,7 @@ internal static class WandBuilder
 
     private static GameObject Build<T>(string prefabName, string displayName, string modelFile,
         string bodyName, string tipName, string description,
-        float price, int charges, float reload, AudioClip sound,
+        float priceMultiplier, int charges, float reload, AudioClip sound,
         Shape shape = null)
         where T : ChargedWand
     {
@@ -259,7 +259,7 @@ internal static class WandBuilder
         Transform root = go.transform;
 
         // Priced from the handgun's value, not the shotgun's, before scaling by the multiplier.
-        WeaponBuilder.SetupItem(go, prefabName, displayName, description, price, priceFrom: WeaponBuilder.HandgunPath);
+        WeaponBuilder.SetupItem(go, prefabName, displayName, description, priceMultiplier, priceFrom: WeaponBuilder.HandgunPath);
         SetupGun(go, charges, reload, sound, shape.Tip);
 
         // Hide the shotgun's mesh and dress the wand in its material.
@@ -281,9 +281,9 @@ internal static class WandBuilder
         WeaponBuilder.FitColliders(root, shape.Colliders);
         WeaponBuilder.SetForceGrabPoint(root, shape.GrabPoint);
 
-        ChargedWand cw = go.AddComponent<T>();
+        ChargedWand wand = go.AddComponent<T>();
         // The wand component gets the crystal object to act on it when casting.
-        cw.tipCrystal = tipGO;
+        wand.tipCrystal = tipGO;
         return go;
     }
 

@@ -130,10 +130,10 @@ internal static class WeaponBuilder
     /// </summary>
     internal static void FitColliders(Transform root, params (Vector3 pos, Vector3 size)[] fit)
     {
-        Transform collider = root.Find("Colliders");
-        if (collider == null)
+        Transform collidersRoot = root.Find("Colliders");
+        if (collidersRoot == null)
             return;
-        BoxCollider[] boxes = collider.GetComponentsInChildren<BoxCollider>(true);
+        BoxCollider[] boxes = collidersRoot.GetComponentsInChildren<BoxCollider>(true);
         for (int i = 0; i < boxes.Length; i++)
         {
             if (i >= fit.Length)
@@ -160,8 +160,8 @@ internal static class WeaponBuilder
     /// <summary>Moves the clone's force grab point to a local position.</summary>
     internal static void SetForceGrabPoint(Transform root, Vector3 localPosition)
     {
-        Transform fg = root.Find("Force Grab Point");
-        if (fg != null)
-            fg.localPosition = localPosition;
+        Transform grabPoint = root.Find("Force Grab Point");
+        if (grabPoint != null)
+            grabPoint.localPosition = localPosition;
     }
 }
