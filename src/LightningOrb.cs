@@ -237,7 +237,7 @@ internal class LightningOrb : MonoBehaviour
         }
 
         // Grows in over 0.25 seconds and fades over the last 0.5; level is their product.
-        float grow = Mathf.Clamp01(age / SyncInterval),
+        float grow = Mathf.Clamp01(age / 0.25f),
             fade = Mathf.Clamp01((life + FadeSeconds - age) / FadeSeconds),
             level = grow * fade,
             flicker = Random.Range(0.85f, 1.15f);
